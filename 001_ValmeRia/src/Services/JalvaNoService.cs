@@ -1,0 +1,159 @@
+using System;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Net;
+
+namespace ValmeRia.Services
+{
+    /// <summary>
+    /// Builds the service's addresses and fetches their responses through one HttpClient that
+    /// carries the session cookie and user agent on every request.
+    /// </summary>
+    class JalvaNoService
+    {
+        HttpClient hmHttpClient;
+        const string SEARCH_API_URL = "https://www.legalreports.example/API/searchHandler.aspx?v=";
+        const string HITLIST_API_URL = "https://www.legalreports.example/API/resultsHandler.aspx?v=";
+        const string JUDGMENT_API_URL = "https://www.legalreports.example/JudgementMD.aspx?v=";
+        const string PDF_API_URL = "https://www.legalreports.example/ViewdocMD.aspx?v=";
+        const string SECURITY_API_URL = "https://www.legalreports.example/API/securityHandler.aspx?v=";
+        const string PAYMENT_API_URL = "https://www.legalreports.example/API/transactionHandler.aspx?v=";
+        const string HEADLINES_API_URL = "https://www.legalreports.example/API/headlinesHandler.aspx?v=";
+        const string PACKAGE_YEARLY_API_URL = "https://www.legalreports.example/megadigest/packheadlines.aspx";
+        
+        public JalvaNoService()
+        {
+            Uri BaseAddress = new Uri("https://www.legalreports.example");
+            var cookieContainer = new CookieContainer();
+            // The auth cookie starts empty; the handler's container is what sends it with each
+            // request to this host.
+            cookieContainer.Add(BaseAddress, new Cookie("ASPXAUTHLFL", ""));
+            HttpClientHandler handler = new HttpClientHandler
+            {
+                CookieContainer = cookieContainer
+            };
+            hmHttpClient = new HttpClient(handler);
+            hmHttpClient.DefaultRequestHeaders.Add("User-Agent", "Xamarin-MD");
+            // 180 seconds, so a request can run for three minutes before it is cancelled.
+            TimeSpan tt = new TimeSpan(0, 0, 0, 180, 0);
+            hmHttpClient.Timeout = tt;
+
+        }
+
+        /// <summary>
+        /// Returns the body as bytes, or null on any exception, so callers can't tell a network
+        /// failure from another error.
+        /// </summary>
+        public async Task<byte[]> GetApiResultByteArray(ApiServiceName apiService, string verb)
+        {
+            string apiUrl = "";
+            switch (apiService) 
+            {
+                case (ApiServiceName.Search):
+                    apiUrl = SEARCH_API_URL + verb;
+                    break;
+                case (ApiServiceName.Hitlist):
+                    apiUrl = HITLIST_API_URL + verb;
+                    break;
+                case (ApiServiceName.Security):
+                    apiUrl = SECURITY_API_URL + verb;
+                    break;
+                case (ApiServiceName.Headlines):
+                    apiUrl = HEADLINES_API_URL + verb;
+                    break;
+                case (ApiServiceName.Print):
+                    apiUrl = PDF_API_URL + verb;
+                    break;
+                // An unlisted service leaves the address empty, and the request then throws and
+                // ends in the catch below.
+                default:
+                    break;
+            }
+
+            try
+            {
+                // The status code is not checked, so an error page's body is returned like any
+                // other.
+                HttpResponseMessage response = await hmHttpClient.GetAsync(apiUrl, HttpCompletionOption.ResponseContentRead);
+                return response.Content == null ? null : await response.Content.ReadAsByteArrayAsync();
+            }
+            catch (HttpRequestException)
+            {
+                return null;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Returns the body as text, or "ERRORNET" for an HttpRequestException and "ERROR" for any
+        /// other exception, so a caller must compare against these values.
+        /// </summary>
+        public async Task<string> GetApiResult(ApiServiceName apiService, string verb)
+        {
+            string apiUrl = "";
+            switch (apiService)
+            {
+                case (ApiServiceName.Search):
+                    apiUrl = SEARCH_API_URL + verb;
+                    break;
+                case (ApiServiceName.Hitlist):
+                    apiUrl = HITLIST_API_URL + verb;
+                    break;
+                case (ApiServiceName.Security):
+                    apiUrl = SECURITY_API_URL + verb;
+                    break;
+                case (ApiServiceName.Headlines):
+                    apiUrl = HEADLINES_API_URL + verb;
+                    break;
+                case (ApiServiceName.Print):
+                    apiUrl = PDF_API_URL + verb;
+                    break;
+                default:
+                    break;
+            }
+            
+            try
+            {
+                HttpResponseMessage response = await hmHttpClient.GetAsync(apiUrl, HttpCompletionOption.ResponseContentRead);
+                // With a null Content, ToString throws, and the outer catch turns that into
+                // "ERROR".
+                return (response.Content == null ? null : await response.Content.ReadAsStringAsync()).ToString();
+            }
+            catch (HttpRequestException)
+            {
+                return "ERRORNET";
+            }
+            catch (Exception)
+            {
+                return "ERROR";
+            }
+        }
+
+        /// <summary>
+        /// These only build addresses and make no request; the verb is appended as given, with no
+        /// escaping.
+        /// </summary>
+        public string GetJudgmentUrl(string verb)
+        {
+            return JUDGMENT_API_URL + verb;
+        }
+
+        public string GetPdfUrl(string verb)
+        {
+            return PDF_API_URL + verb;
+        }
+
+        public string GetPayemntUrl(string verb)
+        {
+            return PAYMENT_API_URL + verb;
+        }
+
+        public string GetPackageUrl()
+        {
+            return PACKAGE_YEARLY_API_URL;
+        }
+    }
+}

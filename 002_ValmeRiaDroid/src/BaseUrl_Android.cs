@@ -1,0 +1,47 @@
+using System;
+using Xamarin.Forms;
+using ValmeRia.Droid;
+using ValmeRia.Services;
+using Android.Content;
+using Android.Media;
+using Java.IO;
+using Android.Webkit;
+
+[assembly: Dependency(typeof(BaseUrl_Android))]
+namespace ValmeRia.Droid
+{
+    /// <summary>
+    /// Supplies platform paths to the shared code through the Xamarin.Forms dependency service.
+    /// </summary>
+    public class BaseUrl_Android : IBaseUrl
+    {
+        public string Get()
+        {
+            // Root of files packaged in the APK's assets folder, for use as a web view base URL.
+            return "file:///android_asset/";
+        }
+
+        /// <summary>
+        /// Returns the shared public Downloads folder, not an app-private folder.
+        /// </summary>
+        public string GetDownloadFolderPath()
+        {
+            string path = "";
+            path = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).AbsolutePath;
+
+            return path;
+        }
+
+        /// <summary>
+        /// Returns the shared public Documents folder.
+        /// </summary>
+        public string GetDocumentFolderPath()
+        {
+            string path = "";
+            path = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDocuments).AbsolutePath;
+
+            return path;
+        }
+    }
+
+}
