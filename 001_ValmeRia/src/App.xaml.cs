@@ -2,7 +2,6 @@ using System;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using ValmeRia.Views;
 using ValmeRia.Models;
 
 namespace ValmeRia

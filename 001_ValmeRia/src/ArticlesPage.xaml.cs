@@ -10,11 +10,8 @@ using Xamarin.Essentials;
 using Xamarin.Forms.Extended;
 
 using ValmeRia.Services;
-using ValmeRia.Repository;
 using System.Runtime.CompilerServices;
 
-using System.Web.Services;
-using System.Web.Services.Description;
 using System.Xml.Schema;
 using HtmlAgilityPack;
 

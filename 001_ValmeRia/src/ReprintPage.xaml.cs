@@ -12,7 +12,6 @@ using Xamarin.Forms.Extended;
 using HtmlAgilityPack;
 using Xamarin.Essentials;
 
-using ValmeRia.Customs;
 using ValmeRia.Models;
 using ValmeRia.Services;
 using Xamarin.RangeSlider.Forms;

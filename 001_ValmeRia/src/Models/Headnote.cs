@@ -1,3 +1,5 @@
+using Xamarin.Forms;
+
 namespace ValmeRia.Models
 {
     /// <summary>
@@ -54,6 +56,7 @@ namespace ValmeRia.Models
         public bool StarGray9 { get; set; }
         public bool StarGray10 { get; set; }
         public long TextFontSize { get; set; }
+        public Color BackgroundColor { get; set; }
 
         /// <summary>
         /// The int lfDocId widens to the long property with no loss; HeadlineId and every display
