@@ -12,18 +12,20 @@ namespace ValmeRia.Services
     class JalvaNoService
     {
         HttpClient hmHttpClient;
-        const string SEARCH_API_URL = "https://www.legalreports.example/API/searchHandler.aspx?v=";
-        const string HITLIST_API_URL = "https://www.legalreports.example/API/resultsHandler.aspx?v=";
-        const string JUDGMENT_API_URL = "https://www.legalreports.example/JudgementMD.aspx?v=";
-        const string PDF_API_URL = "https://www.legalreports.example/ViewdocMD.aspx?v=";
-        const string SECURITY_API_URL = "https://www.legalreports.example/API/securityHandler.aspx?v=";
-        const string PAYMENT_API_URL = "https://www.legalreports.example/API/transactionHandler.aspx?v=";
-        const string HEADLINES_API_URL = "https://www.legalreports.example/API/headlinesHandler.aspx?v=";
-        const string PACKAGE_YEARLY_API_URL = "https://www.legalreports.example/megadigest/packheadlines.aspx";
+        // Every address starts from the VALMERIA_API_URL setting, read when it is used.
+        static string API_BASE_URL => Environment.GetEnvironmentVariable("VALMERIA_API_URL") ?? "https://www.legalreports.example";
+        static string SEARCH_API_URL => API_BASE_URL + "/API/searchHandler.aspx?v=";
+        static string HITLIST_API_URL => API_BASE_URL + "/API/resultsHandler.aspx?v=";
+        static string JUDGMENT_API_URL => API_BASE_URL + "/JudgementMD.aspx?v=";
+        static string PDF_API_URL => API_BASE_URL + "/ViewdocMD.aspx?v=";
+        static string SECURITY_API_URL => API_BASE_URL + "/API/securityHandler.aspx?v=";
+        static string PAYMENT_API_URL => API_BASE_URL + "/API/transactionHandler.aspx?v=";
+        static string HEADLINES_API_URL => API_BASE_URL + "/API/headlinesHandler.aspx?v=";
+        static string PACKAGE_YEARLY_API_URL => API_BASE_URL + "/megadigest/packheadlines.aspx";
         
         public JalvaNoService()
         {
-            Uri BaseAddress = new Uri("https://www.legalreports.example");
+            Uri BaseAddress = new Uri(API_BASE_URL);
             var cookieContainer = new CookieContainer();
             // The auth cookie starts empty; the handler's container is what sends it with each
             // request to this host.
