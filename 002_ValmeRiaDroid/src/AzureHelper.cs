@@ -5,12 +5,11 @@ using Android.App;
 using Android.Content;
 using Android.Graphics;
 using AndroidX.Core.App;
-using Android.Media;
 using Firebase.Messaging;
 using Android.Util;
 using Android.Widget;
 
-
+[assembly: Xamarin.Forms.Dependency(typeof(ValmeRia.Droid.AzureHelper))]
 namespace ValmeRia.Droid
 {
     /// <summary>
@@ -36,8 +35,7 @@ namespace ValmeRia.Droid
                 TemplateRegistration tempReg = hub.RegisterTemplate(templateId, "defaultTemplate", AppConstants.FCMTemplateBody, subscriptionTags);
 
 
-                // The toast is built but Show is never called, so nothing appears on screen.
-                Toast.MakeText(Application.Context, "Registration Success", ToastLength.Short);
+                Toast.MakeText(Application.Context, "Registration Success", ToastLength.Short).Show();
             }
             catch (Exception ex)
             {

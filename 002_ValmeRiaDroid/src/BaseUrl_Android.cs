@@ -3,9 +3,7 @@ using Xamarin.Forms;
 using ValmeRia.Droid;
 using ValmeRia.Services;
 using Android.Content;
-using Android.Media;
 using Java.IO;
-using Android.Webkit;
 
 [assembly: Dependency(typeof(BaseUrl_Android))]
 namespace ValmeRia.Droid

@@ -3,7 +3,6 @@ using System.Text;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
-using Android.Media;
 using Android.OS;
 using AndroidX.Core.App;
 using Android.Util;

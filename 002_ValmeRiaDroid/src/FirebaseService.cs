@@ -2,7 +2,6 @@ using System;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
-using Android.Media;
 using Android.OS;
 using AndroidX.Core.App;
 using Android.Util;

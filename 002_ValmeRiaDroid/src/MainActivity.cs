@@ -4,7 +4,6 @@ using Android.App;
 using Android.Content;
 using Android.Content.PM;
 using Android.Runtime;
-using Android.Views;
 using Android.Widget;
 using Android.OS;
 using Android.Util;
@@ -22,7 +21,7 @@ namespace ValmeRia.Droid
     /// Screen size and orientation changes are handled in place, so the Forms app is not recreated
     /// on rotation.
     /// </summary>
-    [Activity(Label = "ValmeRia",
+    [Activity(Label = "ValmeRia", MainLauncher = true,
               Icon = "@mipmap/icon",
               Theme = "@style/MainTheme",
               ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation)]
@@ -56,7 +55,7 @@ namespace ValmeRia.Droid
             var serviceIntent = new Intent(this, typeof(FirebaseBootService));
             // Starting the receiver class as a service delivers an intent with no RemoteMessage
             // behind it.
-            Application.Context.StartService(serviceIntent);
+            Android.App.Application.Context.StartService(serviceIntent);
         }
 
 
