@@ -2,6 +2,7 @@
 // A relaunch starts a new generation: work queued or timed by the earlier app is dropped.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 using Android.App;
@@ -11,6 +12,7 @@ namespace Android.OS
     static class Looper
     {
         static readonly BlockingCollection<(int Generation, Action Work)> queue = new();
+        static readonly HashSet<Timer> timers = new();
         static Thread thread;
         static int running, busy;
         static DateTime lastWork = DateTime.UtcNow;
@@ -78,6 +80,7 @@ namespace Android.OS
         }
 
         // Device.StartTimer: callback on the main thread after each interval while it returns true.
+        // Timers are kept here while they run, or the collector could take them.
         internal static void StartTimer(TimeSpan interval, Func<bool> callback)
         {
             var generation = Generation;
@@ -87,8 +90,18 @@ namespace Android.OS
                 if (callback())
                     timer.Change(interval, Timeout.InfiniteTimeSpan);
                 else
-                    timer.Dispose();
-            }, generation), null, interval, Timeout.InfiniteTimeSpan);
+                    Stop(timer);
+            }, generation), null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+            lock (timers)
+                timers.Add(timer);
+            timer.Change(interval, Timeout.InfiniteTimeSpan);
+        }
+
+        static void Stop(Timer timer)
+        {
+            lock (timers)
+                timers.Remove(timer);
+            timer.Dispose();
         }
 
         // Background work the phone does for the app (services, page loads) counts as busy.

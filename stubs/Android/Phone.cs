@@ -145,8 +145,10 @@ namespace Android.App
             notification.ContentIntent?.Send();
         }
 
+        // One line each: line breaks inside are shown as \n.
         internal static void Print(string line)
         {
+            line = line.Replace("\r", "").Replace("\n", "\\n");
             lock (gate)
                 lines.Add(line);
             Console.WriteLine(line);
