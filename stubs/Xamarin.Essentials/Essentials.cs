@@ -42,22 +42,21 @@ namespace Xamarin.Essentials
         }
     }
 
-    public class ShareTextRequest
+    public class ShareRequestBase
+    {
+        public string Title { get; set; }
+    }
+
+    public class ShareTextRequest : ShareRequestBase
     {
         public string Text { get; set; }
-        public string Title { get; set; }
-        public string Subject { get; set; }
-        public string Uri { get; set; }
     }
 
     public static class Share
     {
         public static Task RequestAsync(ShareTextRequest request)
         {
-            var text = request.Uri == null ? request.Text : request.Text + Environment.NewLine + request.Uri;
-            var extras = new Dictionary<string, string> { ["android.intent.extra.TEXT"] = text };
-            if (request.Subject != null)
-                extras["android.intent.extra.SUBJECT"] = request.Subject;
+            var extras = new Dictionary<string, string> { ["android.intent.extra.TEXT"] = request.Text };
             if (request.Title != null)
                 extras["android.intent.extra.TITLE"] = request.Title;
             Platform.StartActivity("android.intent.action.SEND", null, "text/plain", extras);
