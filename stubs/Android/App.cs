@@ -136,6 +136,7 @@ namespace Android.App
         {
             lock (channels)
                 channels.Add(channel.Id);
+            Phone.Print("channel: " + channel.Id + " created");
         }
 
         // From Android 8 a notification whose channel does not exist is not shown.

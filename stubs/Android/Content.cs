@@ -26,6 +26,7 @@ namespace Android.Content
         public void StartService(Intent intent)
         {
             var service = (Service)Activator.CreateInstance(intent.Component);
+            Phone.Print("service: " + intent.Component.Name + " started");
             Looper.Background(() => service.Start(intent));
         }
     }

@@ -113,8 +113,17 @@ namespace Android.App
         /// <summary>Answers the open dialog with one of its buttons (a prompt's Accept with text).</summary>
         public static void Answer(string button, string text = null) => XF.Platform.Android.Screen.Answer(button, text);
 
-        /// <summary>The back key; false if nothing handled it (the app would close).</summary>
-        public static bool Back() => Run(XF.Platform.Android.Screen.Back);
+        /// <summary>The back key: cancels the open dialog, else goes back; false if nothing handled
+        /// it (the app would close).</summary>
+        public static bool Back()
+        {
+            if (Alert is Alert alert)
+            {
+                Answer(alert.Buttons.Last());
+                return true;
+            }
+            return Run(XF.Platform.Android.Screen.Back);
+        }
 
         /// <summary>The body HTML a web view has loaded, or null.</summary>
         public static string WebPage(XF.WebView view) => XF.Platform.Android.Screen.Body(view);
