@@ -1,0 +1,57 @@
+// Shared test helper: the server stand-in runs in this process (one for the whole test run, on a
+// free port); each session is a fresh phone (its own home folder) with the app launched on it,
+// driven with the device program's commands, the same lines a user types (stubs/Device).
+using System;
+using System.IO;
+using Android.App;
+using DeviceProgram;
+using LegalReportsServer;
+using Xamarin.Forms;
+
+namespace ValmeRia.Tests
+{
+    public sealed class AppSession
+    {
+        static readonly Lazy<string> server = new(() => StandInServer.AddressOf(StandInServer.StartAsync().GetAwaiter().GetResult()));
+
+        /// <summary>An address where no server answers.</summary>
+        public const string NoServer = "http://127.0.0.1:9";
+
+        /// <summary>Launches the app on a fresh phone, pointed at the server stand-in (or at serverUrl),
+        /// and waits until it is idle.</summary>
+        public AppSession(string serverUrl = null)
+        {
+            Environment.SetEnvironmentVariable("VALMERIA_API_URL", serverUrl ?? server.Value);
+            Home = Path.Combine(Path.GetTempPath(), "valmeria-test-" + Guid.NewGuid().ToString("N"));
+            Phone.Home = Home;
+            Phone.Launch(typeof(ValmeRia.Droid.MainActivity).Assembly);
+            Phone.WaitIdle();
+        }
+
+        /// <summary>The phone's home folder (app properties, downloads).</summary>
+        public string Home { get; }
+
+        public Page Page => Phone.Page;
+
+        /// <summary>The screen as the device program prints it.</summary>
+        public string Screen => DeviceProgram.Screen.Describe();
+
+        /// <summary>Runs command lines as the device program does, each until the app is idle; a line
+        /// that can't be done on the screen throws CommandException.</summary>
+        public AppSession Do(params string[] lines)
+        {
+            foreach (var line in lines)
+                Commands.Execute(line);
+            return this;
+        }
+
+        /// <summary>Waits until the app is idle and condition (run on the main thread) holds.</summary>
+        public bool WaitFor(Func<bool> condition, double seconds = 10) => Phone.WaitUntil(condition, seconds);
+
+        /// <summary>Reads app state on the main thread.</summary>
+        public T Get<T>(Func<T> read) => Phone.Run(read);
+
+        /// <summary>The server stand-in's payment page says "Transaction Successful" for this account.</summary>
+        public static void MarkPaid(string email) => StandInServer.MarkPaid(email);
+    }
+}
