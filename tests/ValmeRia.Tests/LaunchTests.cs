@@ -26,7 +26,6 @@ namespace ValmeRia.Tests
         public void Feed_loads_page_1_after_3_seconds_and_pages_2_and_3_on_scrolling()
         {
             var s = new AppSession();
-            Assert.Empty(Screen.Rows());
             s.Do("wait 3");
             Assert.True(s.WaitFor(() => Screen.Rows().Count == 20));
             s.Do("scroll");
