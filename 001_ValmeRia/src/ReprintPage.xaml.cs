@@ -242,7 +242,7 @@ namespace ValmeRia
                     long lfDocId = Convert.ToInt64(fields[1]);
                     Color bgColor = (Color)ColorConverters.FromHex("#FFFFFF");
                     string pubDate = fields[4].Trim();
-                    bool shareVis = false;
+                    bool shareVis = true;
                     // Rows alternate between two blue shades by their position within the current
                     // batch, not within the whole list. The white set above is always overwritten.
                     if (i % 2 != 0)

@@ -21,6 +21,7 @@ namespace Android.App
         static readonly List<Notification> notifications = new();
         static readonly object gate = new();
         static Type launcher;
+        static string launchedHome;
 
         /// <summary>The phone's home folder: app data, properties, downloads. Set before Launch.</summary>
         public static string Home { get; set; } = Path.Combine(Path.GetTempPath(), "valmeria-phone");
@@ -56,7 +57,14 @@ namespace Android.App
         {
             Looper.Start();
             if (Activity != null)
+            {
+                // The running app saves its properties in its own home folder, not in the new one.
+                var home = Home;
+                Home = launchedHome;
                 Run(() => XF.Application.Current?.SendSleep());
+                Home = home;
+            }
+            launchedHome = Home;
             Looper.Generation++;
             XF.Platform.Android.Screen.Reset();
             lock (gate)

@@ -1,6 +1,7 @@
 // Stand-in for the Android renderers of Xamarin.Forms, headless: the page on top is made
 // platform-enabled and sent Appearing (the one it covers Disappearing), alerts and prompts wait
-// for an answer through Phone, and web views load their address with HttpClient.
+// for an answer through Phone, web views load their address with HttpClient, and a pop ends a
+// turn of the main loop later.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +20,7 @@ namespace Xamarin.Forms.Platform.Android
         static readonly object subscriber = new();
         static readonly List<global::Android.App.Alert> alerts = new();
         static readonly ConditionalWeakTable<WebView, string> bodies = new();
+        static readonly ConditionalWeakTable<NavigationPage, object> navigations = new();
         static Page shown;
         static bool subscribed;
 
@@ -104,6 +106,18 @@ namespace Xamarin.Forms.Platform.Android
                 chain.Insert(0, page);
             foreach (var page in chain)
             {
+                // As the renderer's animation does, a page popped leaves the stack on a later turn
+                // of the main loop, so a push right after the pop waits for it.
+                if (page is NavigationPage navigation && !navigations.TryGetValue(navigation, out _))
+                {
+                    navigations.Add(navigation, null);
+                    ((INavigationPageController)navigation).PopRequested += (_, e) =>
+                    {
+                        var popped = new TaskCompletionSource<bool>();
+                        e.Task = popped.Task;
+                        Looper.Post(() => popped.SetResult(true));
+                    };
+                }
                 page.IsPlatformEnabled = true;
                 page.SendAppearing();
             }
