@@ -289,6 +289,7 @@ namespace ValmeRia
                     {
                         HeadnoteText = sections1[1],
                         HeadnoteId = headlineId,
+                        HeadlineId = System.Convert.ToInt64(headlineId),
                         LFDocId = lfDocId,
                         StarRating = rtgPos,
                         BackgroundColor = bgcolor,

@@ -21,6 +21,7 @@ namespace Android.App
         static readonly List<Notification> notifications = new();
         static readonly object gate = new();
         static Type launcher;
+        static string appHome;
 
         /// <summary>The phone's home folder: app data, properties, downloads. Set before Launch.</summary>
         public static string Home { get; set; } = Path.Combine(Path.GetTempPath(), "valmeria-phone");
@@ -56,7 +57,14 @@ namespace Android.App
         {
             Looper.Start();
             if (Activity != null)
+            {
+                // The app replaced saves its properties in its own home, not in the next one.
+                var next = Home;
+                Home = appHome;
                 Run(() => XF.Application.Current?.SendSleep());
+                Home = next;
+            }
+            appHome = Home;
             Looper.Generation++;
             XF.Platform.Android.Screen.Reset();
             lock (gate)

@@ -19,6 +19,7 @@ namespace Xamarin.Forms.Platform.Android
         static readonly object subscriber = new();
         static readonly List<global::Android.App.Alert> alerts = new();
         static readonly ConditionalWeakTable<WebView, string> bodies = new();
+        static readonly ConditionalWeakTable<NavigationPage, object> navigations = new();
         static Page shown;
         static bool subscribed;
 
@@ -106,6 +107,14 @@ namespace Xamarin.Forms.Platform.Android
             {
                 page.IsPlatformEnabled = true;
                 page.SendAppearing();
+                // As the Android renderer does, a pop ends on a later turn of the main loop, so a
+                // push right after it (not awaited) is queued behind it by the NavigationPage.
+                if (page is NavigationPage navigation && !navigations.TryGetValue(navigation, out _))
+                {
+                    navigations.Add(navigation, null);
+                    ((INavigationPageController)navigation).PopRequested += (_, e) => e.Task = Later();
+                    ((INavigationPageController)navigation).PopToRootRequested += (_, e) => e.Task = Later();
+                }
             }
             foreach (var view in Descendants(top).OfType<WebView>())
                 if (!bodies.TryGetValue(view, out _))
@@ -120,6 +129,13 @@ namespace Xamarin.Forms.Platform.Android
                     };
                     Navigate(view);
                 }
+        }
+
+        static Task<bool> Later()
+        {
+            var done = new TaskCompletionSource<bool>();
+            Looper.Post(() => done.SetResult(true));
+            return done.Task;
         }
 
         static IEnumerable<Element> Descendants(Element element) =>

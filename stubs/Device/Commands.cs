@@ -119,9 +119,9 @@ namespace DeviceProgram
         static void Type(string name, string text) => Phone.Run(() =>
         {
             var input = (InputView)Screen.Find(name, 0, e => e is InputView);
-            input.SetValueFromRenderer(VisualElement.IsFocusedProperty, true);
+            input.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
             input.Text = text;
-            input.SetValueFromRenderer(VisualElement.IsFocusedProperty, false);
+            input.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
         });
 
         static void Slide(string name, float low, float high) => Phone.Run(() =>
