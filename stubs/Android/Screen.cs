@@ -106,20 +106,16 @@ namespace Xamarin.Forms.Platform.Android
                 chain.Insert(0, page);
             foreach (var page in chain)
             {
-                // As the renderer's animation does, a page popped leaves the stack on a later turn
-                // of the main loop, so a push right after the pop waits for it.
+                page.IsPlatformEnabled = true;
+                page.SendAppearing();
+                // As the Android renderer does, a pop ends on a later turn of the main loop, so a
+                // push right after it (not awaited) is queued behind it by the NavigationPage.
                 if (page is NavigationPage navigation && !navigations.TryGetValue(navigation, out _))
                 {
                     navigations.Add(navigation, null);
-                    ((INavigationPageController)navigation).PopRequested += (_, e) =>
-                    {
-                        var popped = new TaskCompletionSource<bool>();
-                        e.Task = popped.Task;
-                        Looper.Post(() => popped.SetResult(true));
-                    };
+                    ((INavigationPageController)navigation).PopRequested += (_, e) => e.Task = Later();
+                    ((INavigationPageController)navigation).PopToRootRequested += (_, e) => e.Task = Later();
                 }
-                page.IsPlatformEnabled = true;
-                page.SendAppearing();
             }
             foreach (var view in Descendants(top).OfType<WebView>())
                 if (!bodies.TryGetValue(view, out _))
@@ -134,6 +130,13 @@ namespace Xamarin.Forms.Platform.Android
                     };
                     Navigate(view);
                 }
+        }
+
+        static Task<bool> Later()
+        {
+            var done = new TaskCompletionSource<bool>();
+            Looper.Post(() => done.SetResult(true));
+            return done.Task;
         }
 
         static IEnumerable<Element> Descendants(Element element) =>
