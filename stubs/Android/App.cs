@@ -52,17 +52,17 @@ namespace Android.App
     [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
     public sealed class UsesPermissionAttribute : Attribute
     {
-        public UsesPermissionAttribute(string name) => Name = name;
-
-        public string Name { get; }
+        public UsesPermissionAttribute(string name)
+        {
+        }
     }
 
-    public class Application : ContextWrapper
+    public class Application : Context
     {
         public static Context Context { get; } = new Application();
     }
 
-    public class Activity : ContextWrapper
+    public class Activity : Context
     {
         public Intent Intent { get; set; }
 
@@ -83,7 +83,7 @@ namespace Android.App
         internal void NewIntent(Intent intent) => OnNewIntent(intent);
     }
 
-    public class Service : ContextWrapper
+    public class Service : Context
     {
         // Started by Context.StartService, on a worker thread.
         internal virtual void Start(Intent intent)
@@ -105,7 +105,6 @@ namespace Android.App
 
     public class Notification
     {
-        public int Id { get; internal set; }
         public string ChannelId { get; internal set; }
         public string Title { get; internal set; }
         public string Text { get; internal set; }
@@ -150,7 +149,6 @@ namespace Android.App
                 Phone.Print("notification dropped: no channel " + notification.ChannelId);
                 return;
             }
-            notification.Id = id;
             Phone.Notify(notification);
         }
     }

@@ -31,10 +31,6 @@ namespace Android.Content
         }
     }
 
-    public class ContextWrapper : Context
-    {
-    }
-
     [Flags]
     public enum ActivityFlags
     {
@@ -57,7 +53,6 @@ namespace Android.Content
         public string Action { get; private set; }
         public Android.Net.Uri Data { get; private set; }
         public string Type { get; private set; }
-        public ActivityFlags Flags { get; private set; }
         public Type Component { get; private set; }
 
         public Bundle Extras => extras.Count == 0 ? null : new Bundle(extras);
@@ -74,11 +69,7 @@ namespace Android.Content
             return this;
         }
 
-        public Intent AddFlags(ActivityFlags flags)
-        {
-            Flags |= flags;
-            return this;
-        }
+        public Intent AddFlags(ActivityFlags flags) => this;
 
         // As on Android, setting the data clears the type and setting the type clears the data.
         public Intent SetData(Android.Net.Uri data)
@@ -140,8 +131,6 @@ namespace Android.Content.PM
 
     public enum Permission
     {
-        Denied = -1,
-        Granted = 0
     }
 
     /// <summary>No other app is installed: only the app's own package has a launch intent.</summary>

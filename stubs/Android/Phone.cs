@@ -21,13 +21,11 @@ namespace Android.App
         static readonly List<Notification> notifications = new();
         static readonly object gate = new();
         static Type launcher;
+        static Activity activity;
         static string launchedHome;
 
         /// <summary>The phone's home folder: app data, properties, downloads. Set before Launch.</summary>
         public static string Home { get; set; } = Path.Combine(Path.GetTempPath(), "valmeria-phone");
-
-        /// <summary>Raised for every line the phone prints (also written to stdout).</summary>
-        public static event Action<string> Printed;
 
         public static IReadOnlyList<string> Lines { get { lock (gate) return lines.ToArray(); } }
         public static IReadOnlyList<string> Toasts { get { lock (gate) return toasts.ToArray(); } }
@@ -38,25 +36,22 @@ namespace Android.App
         public static int WakeLocksHeld => PowerManager.WakeLock.Held;
         public static int WakeLocksAcquired => PowerManager.WakeLock.Acquired;
 
-        /// <summary>The app's running activity.</summary>
-        public static Activity Activity { get; private set; }
-
         /// <summary>The page on screen: top of the modal stack or of the navigation stack.</summary>
         public static XF.Page Page => Run(() => XF.Platform.Android.Screen.Current);
 
-        /// <summary>The dialog on screen (alert or prompt), or null.</summary>
+        /// <summary>The alert on screen, or null.</summary>
         public static Alert Alert => XF.Platform.Android.Screen.Alert;
 
         /// <summary>
-        /// Starts the app as the launcher does: the activity marked MainLauncher (in app, else in the
-        /// loaded assemblies, else in the program's folder) is created and its OnCreate runs on the
-        /// main thread; on the first launch in Home, Firebase then hands the app its token. A running
-        /// app is sent to sleep (saving its properties) and replaced; the records start empty.
+        /// Starts the app as the launcher does: the activity of app marked MainLauncher is created
+        /// and its OnCreate runs on the main thread; on the first launch in Home, Firebase then hands
+        /// the app its token. A running app is sent to sleep (saving its properties) and replaced;
+        /// the records start empty.
         /// </summary>
-        public static void Launch(Assembly app = null)
+        public static void Launch(Assembly app)
         {
             Looper.Start();
-            if (Activity != null)
+            if (activity != null)
             {
                 // The running app saves its properties in its own home, not in the one set for the next.
                 var home = Home;
@@ -85,13 +80,14 @@ namespace Android.App
                     intent.PutExtra(extra.Key, extra.Value);
                 Application.Context.StartActivity(intent.AddFlags(ActivityFlags.NewTask));
             };
-            launcher = FindLauncher(app);
-            Activity = (Activity)Activator.CreateInstance(launcher);
-            Activity.Intent = new Intent(Intent.ActionMain);
+            launcher = Types(app).FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)
+                ?? throw new InvalidOperationException("no MainLauncher activity in " + app);
+            activity = (Activity)Activator.CreateInstance(launcher);
+            activity.Intent = new Intent(Intent.ActionMain);
             Print("app: " + launcher.Name + " launched");
             Run(() =>
             {
-                Activity.Create(null);
+                activity.Create(null);
                 XF.Application.Current?.SendStart();
             });
             Firebase.Messaging.Fcm.Start(launcher.Assembly);
@@ -102,8 +98,8 @@ namespace Android.App
         public static T Run<T>(Func<T> func) => Looper.Run(func);
 
         /// <summary>Waits until the main queue and the phone's background work are quiet for a
-        /// moment; false if that did not happen within maxSeconds.</summary>
-        public static bool WaitIdle(double maxSeconds = 10) => WaitUntil(() => true, maxSeconds);
+        /// moment; false if that did not happen within 10 seconds.</summary>
+        public static bool WaitIdle() => WaitUntil(() => true);
 
         /// <summary>Waits until the app is idle and condition (checked on the main thread) holds.</summary>
         public static bool WaitUntil(Func<bool> condition, double maxSeconds = 10)
@@ -118,10 +114,10 @@ namespace Android.App
             return false;
         }
 
-        /// <summary>Answers the open dialog with one of its buttons (a prompt's Accept with text).</summary>
-        public static void Answer(string button, string text = null) => XF.Platform.Android.Screen.Answer(button, text);
+        /// <summary>Answers the open alert with one of its buttons.</summary>
+        public static void Answer(string button) => XF.Platform.Android.Screen.Answer(button);
 
-        /// <summary>The back key: cancels the open dialog, else goes back; false if nothing handled
+        /// <summary>The back key: cancels the open alert, else goes back; false if nothing handled
         /// it (the app would close).</summary>
         public static bool Back()
         {
@@ -169,7 +165,6 @@ namespace Android.App
             lock (gate)
                 lines.Add(line);
             Console.WriteLine(line);
-            Printed?.Invoke(line);
         }
 
         internal static void Toast(string text)
@@ -191,17 +186,17 @@ namespace Android.App
         {
             if (intent.Component != null && typeof(Activity).IsAssignableFrom(intent.Component))
             {
-                if (Activity?.GetType() == intent.Component)
+                if (activity?.GetType() == intent.Component)
                 {
                     Print("app: " + intent.Component.Name + " brought forward");
-                    Looper.Post(() => Activity.NewIntent(intent));
+                    Looper.Post(() => activity.NewIntent(intent));
                 }
                 else
                 {
-                    Activity = (Activity)Activator.CreateInstance(intent.Component);
-                    Activity.Intent = intent;
+                    activity = (Activity)Activator.CreateInstance(intent.Component);
+                    activity.Intent = intent;
                     Print("app: " + intent.Component.Name + " started");
-                    Looper.Post(() => Activity.Create(null));
+                    Looper.Post(() => activity.Create(null));
                 }
                 return;
             }
@@ -212,32 +207,6 @@ namespace Android.App
 
         internal static Intent LaunchIntent(string package) =>
             package == Package ? new Intent(Intent.ActionMain).SetClass(null, launcher) : null;
-
-        static Type FindLauncher(Assembly app)
-        {
-            var assemblies = app != null ? new[] { app } : AppDomain.CurrentDomain.GetAssemblies();
-            var found = assemblies.SelectMany(Types).FirstOrDefault(IsLauncher);
-            if (found != null || app != null)
-                return found ?? throw new InvalidOperationException("no MainLauncher activity in " + app);
-            var loaded = assemblies.Select(a => a.GetName().Name).ToHashSet();
-            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll"))
-            {
-                if (loaded.Contains(Path.GetFileNameWithoutExtension(file)))
-                    continue;
-                try
-                {
-                    found = Types(Assembly.LoadFrom(file)).FirstOrDefault(IsLauncher);
-                }
-                catch (BadImageFormatException)
-                {
-                }
-                if (found != null)
-                    return found;
-            }
-            throw new InvalidOperationException("no MainLauncher activity found");
-        }
-
-        static bool IsLauncher(Type type) => type.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true;
 
         internal static IEnumerable<Type> Types(Assembly assembly)
         {
@@ -252,17 +221,16 @@ namespace Android.App
         }
     }
 
-    /// <summary>A dialog on screen: an alert (DisplayAlert) or a prompt (DisplayPromptAsync).</summary>
+    /// <summary>An alert on screen (DisplayAlert).</summary>
     public class Alert
     {
-        internal Action<string, string> Answer;
+        internal Action<string> Answer;
 
         public string Title { get; internal set; }
         public string Message { get; internal set; }
         public IReadOnlyList<string> Buttons { get; internal set; }
-        public bool IsPrompt { get; internal set; }
 
         public override string ToString() =>
-            (IsPrompt ? "prompt: " : "alert: ") + Title + " | " + Message + " | " + string.Join(" ", Buttons.Select(b => "[" + b + "]"));
+            "alert: " + Title + " | " + Message + " | " + string.Join(" ", Buttons.Select(b => "[" + b + "]"));
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Android renderers of Xamarin.Forms, headless: the page on top is made
-// platform-enabled and sent Appearing (the one it covers Disappearing), alerts and prompts wait
-// for an answer through Phone, web views load their address with HttpClient, and a pop ends a
+// platform-enabled and sent Appearing (the one it covers Disappearing), alerts wait for an
+// answer through Phone, web views load their address with HttpClient, and a pop ends a
 // turn of the main loop later.
 using System;
 using System.Collections.Generic;
@@ -55,30 +55,25 @@ namespace Xamarin.Forms.Platform.Android
                 subscribed = true;
                 Looper.AfterWork += Sync;
                 MessagingCenter.Subscribe<Page, AlertArguments>(subscriber, Page.AlertSignalName, (_, a) =>
-                    Open(a.Title, a.Message, new[] { a.Accept, a.Cancel }, false, (button, _) => a.SetResult(button == a.Accept)));
-                MessagingCenter.Subscribe<Page, PromptArguments>(subscriber, Page.PromptSignalName, (_, a) =>
-                    Open(a.Title, a.Message, new[] { a.Accept, a.Cancel }, true, (button, text) => a.SetResult(button == a.Accept ? text : null)));
+                {
+                    var alert = new global::Android.App.Alert { Title = a.Title, Message = a.Message, Buttons = new[] { a.Accept, a.Cancel }.Where(b => b != null).ToArray(), Answer = button => a.SetResult(button == a.Accept) };
+                    lock (alerts)
+                        alerts.Add(alert);
+                    Phone.Print(alert.ToString());
+                });
             }
             Application.SetCurrentApplication(application);
         }
 
-        static void Open(string title, string message, string[] buttons, bool prompt, Action<string, string> answer)
-        {
-            var alert = new global::Android.App.Alert { Title = title, Message = message, Buttons = buttons.Where(b => b != null).ToArray(), IsPrompt = prompt, Answer = answer };
-            lock (alerts)
-                alerts.Add(alert);
-            Phone.Print(alert.ToString());
-        }
-
-        internal static void Answer(string button, string text)
+        internal static void Answer(string button)
         {
             var alert = Alert ?? throw new InvalidOperationException("no alert open");
             if (!alert.Buttons.Contains(button))
                 throw new ArgumentException("the alert has no button " + button);
             lock (alerts)
                 alerts.Remove(alert);
-            Phone.Print("answer: " + button + (text == null ? "" : " " + text));
-            Phone.Run(() => alert.Answer(button, text));
+            Phone.Print("answer: " + button);
+            Phone.Run(() => alert.Answer(button));
         }
 
         internal static bool Back()

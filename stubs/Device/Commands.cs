@@ -126,16 +126,9 @@ namespace DeviceProgram
 
         static void Slide(string name, float low, float high) => Phone.Run(() =>
         {
-            switch (Screen.Find(name, 0, e => e is RangeSlider || e is Slider))
-            {
-                case RangeSlider range:
-                    range.LowerValue = Math.Max(range.MinimumValue, low);
-                    range.UpperValue = Math.Min(range.MaximumValue, high);
-                    break;
-                case Slider slider:
-                    slider.Value = low;
-                    break;
-            }
+            var range = (RangeSlider)Screen.Find(name, 0, e => e is RangeSlider);
+            range.LowerValue = Math.Max(range.MinimumValue, low);
+            range.UpperValue = Math.Min(range.MaximumValue, high);
         });
 
         static double Number(string text) => double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)

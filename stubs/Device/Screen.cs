@@ -87,7 +87,7 @@ namespace DeviceProgram
         static string Kind(Element e) => e switch
         {
             ImageButton => "imagebutton",
-            RangeSlider or Slider => "slider",
+            RangeSlider => "slider",
             ActivityIndicator => "spinner",
             _ => e.GetType().Name.ToLowerInvariant()
         };
@@ -103,8 +103,6 @@ namespace DeviceProgram
                 Image image when Tappable(image) => File(image.Source),
                 InputView input => "\"" + (input is Entry { IsPassword: true } ? new string('*', input.Text?.Length ?? 0) : input.Text) + "\""
                     + (string.IsNullOrEmpty(input.Text) && input.Placeholder is string hint ? " " + hint : ""),
-                Switch toggle => toggle.IsToggled ? "on" : "off",
-                Slider slider => slider.Value.ToString(),
                 RangeSlider slider => $"{slider.LowerValue}-{slider.UpperValue} (of {slider.MinimumValue}-{slider.MaximumValue})",
                 WebView web => (web.Source as UrlWebViewSource)?.Url + " | " + (Phone.WebPage(web) is string body ? "loaded: " + (body == "" ? "(nothing)" : Cut(Plain(body), 160)) : "loading"),
                 ActivityIndicator spinner => spinner.IsRunning ? "running" : null,
@@ -119,7 +117,7 @@ namespace DeviceProgram
             return (Tappable(e) ? "[" + value + "]" : value) + (e is VisualElement { IsEnabled: false } ? " (disabled)" : "");
         }
 
-        static string Text(Label label) => label.TextType == TextType.Html ? Plain(label.Text ?? "") : label.Text ?? label.FormattedText?.ToString();
+        static string Text(Label label) => label.TextType == TextType.Html ? Plain(label.Text ?? "") : label.Text;
 
         static string File(ImageSource source) => (source as FileImageSource)?.File ?? (source as UriImageSource)?.Uri?.ToString();
 

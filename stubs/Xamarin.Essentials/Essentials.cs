@@ -66,8 +66,7 @@ namespace Xamarin.Essentials
 
     public enum BrowserLaunchMode
     {
-        SystemPreferred,
-        External
+        SystemPreferred
     }
 
     public static class Browser
