@@ -33,16 +33,15 @@ internal sealed class Commands
     // ---- search and results handlers: verb = CPLQuery, LangID (page), QueryType, BgColor,
     // BgColor2, LastDoc (sort), LastDocURL, FilDat, LastAct, LastPara, CPLMode.
 
-    public List<LegalDocument> Run(string[] verb, out string error)
+    public List<LegalDocument> Run(string[] verb)
     {
-        error = null;
         try { return Cpl.Parse(Arg(verb, 0)).Run(store.Data.Documents, Arg(verb, 5)).ToList(); }
-        catch (FormatException e) { error = e.Message; return new(); }
+        catch (FormatException) { return new(); }
     }
 
     public string Hitlist(string[] verb)
     {
-        var hits = Run(verb, out _);
+        var hits = Run(verb);
         var rows = Page(hits, PageNo(Arg(verb, 1)), HitlistPage).Select(d => new[]
         {
             $"{store.Data.Headlines.FirstOrDefault(h => h.DocId == d.Id)?.Id ?? d.Id}:{d.Rating}:{d.Id}",

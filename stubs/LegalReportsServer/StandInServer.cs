@@ -14,11 +14,11 @@ public static class StandInServer
     public const string DefaultUrl = "http://127.0.0.1:5080";
     static readonly ConcurrentDictionary<string, bool> paid = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Starts a server with fresh state from data.json on url (port 0: a free port) and
+    /// <summary>Starts a server with fresh state from data.json on a free loopback port and
     /// returns it started; read its address with AddressOf. Stop it with StopAsync/DisposeAsync.</summary>
-    public static async Task<WebApplication> StartAsync(string url = "http://127.0.0.1:0")
+    public static async Task<WebApplication> StartAsync()
     {
-        var app = Build(new[] { "--urls", url }, quiet: true);
+        var app = Build(new[] { "--urls", "http://127.0.0.1:0" }, quiet: true);
         await app.StartAsync();
         return app;
     }
@@ -40,20 +40,14 @@ public static class StandInServer
         var commands = new Commands(store);
         var app = builder.Build();
 
-        app.MapGet("/", () => Results.Text("Legal Reports server stand-in. See stubs/LegalReportsServer.\n"));
-        app.MapGet("/API/searchHandler.aspx", (HttpContext c) => WithVerb(c, v =>
-        {
-            var hits = commands.Run(v, out var error);
-            if (error != null) c.Response.Headers["X-Cpl-Error"] = error;
-            return Text(hits.Count.ToString());
-        }));
+        app.MapGet("/API/searchHandler.aspx", (HttpContext c) => WithVerb(c, v => Text(commands.Run(v).Count.ToString())));
         app.MapGet("/API/resultsHandler.aspx", (HttpContext c) => WithVerb(c, v => Text(commands.Hitlist(v))));
         app.MapGet("/API/securityHandler.aspx", (HttpContext c) => WithVerb(c, v => Command(v, commands.Security(v), "securityHandler")));
         app.MapGet("/API/headlinesHandler.aspx", (HttpContext c) => WithVerb(c, v => Command(v, commands.Headlines(v, BaseUrl(c)), "headlinesHandler")));
-        app.MapGet("/JudgementMD.aspx", (HttpContext c) => WithVerb(c, v => commands.Run(v, out _).FirstOrDefault() is { } d
+        app.MapGet("/JudgementMD.aspx", (HttpContext c) => WithVerb(c, v => commands.Run(v).FirstOrDefault() is { } d
             ? Results.Content(Pages.Judgment(d), "text/html; charset=utf-8")
             : Results.Content(Pages.NotFound("No document matches " + v[0]), "text/html; charset=utf-8", null, 404)));
-        app.MapGet("/ViewdocMD.aspx", (HttpContext c) => WithVerb(c, v => commands.Run(v, out _).FirstOrDefault() is { } d
+        app.MapGet("/ViewdocMD.aspx", (HttpContext c) => WithVerb(c, v => commands.Run(v).FirstOrDefault() is { } d
             ? Results.Bytes(Pages.Pdf(d), "application/pdf", $"JalvaNo-{d.Id}.pdf")
             : Results.Text("No document matches " + v[0], "text/plain", null, 404)));
         app.MapGet("/API/transactionHandler.aspx", (HttpContext c) => WithVerb(c, v =>
@@ -87,7 +81,7 @@ public static class StandInServer
     static IResult WithVerb(HttpContext c, Func<string[], IResult> handle)
     {
         string[] verb;
-        try { verb = Verb.Decode(Verb.RawQueryValue(c.Request.QueryString.Value) ?? throw new FormatException()); }
+        try { verb = Verb.Decode(c.Request.Query["v"].FirstOrDefault() ?? throw new FormatException()); }
         catch (FormatException) { return Results.Text("Bad or missing verb v", "text/plain", null, 400); }
         return handle(verb);
     }

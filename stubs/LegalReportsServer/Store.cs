@@ -34,7 +34,6 @@ internal sealed class Package
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
     public int Price { get; set; }
-    public int Days { get; set; }
     public string Description { get; set; } = "";
 }
 
@@ -77,14 +76,8 @@ internal sealed class DataFile
     public List<Provider> Providers { get; set; } = new();
     public List<Account> Accounts { get; set; } = new();
 
-    public static DataFile Load()
-    {
-        var dirs = new[] { AppContext.BaseDirectory, Path.GetDirectoryName(typeof(DataFile).Assembly.Location) ?? "" };
-        var path = dirs.Select(d => Path.Combine(d, "data.json")).FirstOrDefault(File.Exists)
-            ?? throw new FileNotFoundException("data.json not found next to the server", "data.json");
-        var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-        return JsonSerializer.Deserialize<DataFile>(File.ReadAllText(path), options);
-    }
+    public static DataFile Load() => JsonSerializer.Deserialize<DataFile>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.json")),
+        new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 }
 
 internal sealed record Favorite(long Id, long HeadlineId);

@@ -19,13 +19,4 @@ public static class Verb
         var b64 = Uri.UnescapeDataString(verb ?? "").Trim().Replace(' ', '+');
         return Encoding.UTF8.GetString(Convert.FromBase64String(b64)).Split(FieldSeparator);
     }
-
-    /// <summary>The raw value of v in a query string ("?v=...&..."), not yet unescaped.</summary>
-    internal static string RawQueryValue(string queryString)
-    {
-        foreach (var part in (queryString ?? "").TrimStart('?').Split('&'))
-            if (part.StartsWith("v=", StringComparison.OrdinalIgnoreCase))
-                return part[2..];
-        return null;
-    }
 }
