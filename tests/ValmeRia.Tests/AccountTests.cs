@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using Android.App;
 using DeviceProgram;
+using LegalReportsServer;
 using Xunit;
 using XF = Xamarin.Forms;
 
@@ -25,13 +26,11 @@ namespace ValmeRia.Tests
         // On the login screen: logs in and waits for the page that follows.
         static void LogIn(AppSession s, Type next, string email = Sample, string password = "sample123")
         {
-            s.Do("type txtEmail " + email, "type txtPassword " + password, "tap Login");
+            s.LogIn(email, password);
             Assert.True(s.WaitFor(() => Phone.Page.GetType() == next), next.Name);
         }
 
         static string Title(AppSession s) => s.Get(() => s.Page.Title);
-
-        static string Shown(AppSession s, string name) => s.Screen.Split('\n').SingleOrDefault(l => l.Contains(" " + name + ": "));
 
         // The web view's line on screen, and the text it loaded.
         static string Web(AppSession s) => s.Screen.Split('\n').FirstOrDefault(l => l.StartsWith("  webview ")) ?? "";
@@ -98,27 +97,25 @@ namespace ValmeRia.Tests
             s.Do("tap Login", "tap Cancel");
             Assert.True(s.WaitFor(() => Phone.Page is Headlines));
             s.Do("tap homeicon.png", "tap Login", "type txtEmail nobody@legalreports.example");
-            Assert.True(s.WaitFor(() => Shown(s, "lblInfo")?.Contains("is not registered with JalvaNo") == true));
+            Assert.True(s.WaitFor(() => s.Shown("lblInfo")?.Contains("is not registered with JalvaNo") == true));
             s.Do("tap Forgot Password");
             Assert.True(s.WaitFor(() => Phone.Alert?.Message == "User name is invalid or not registered."));
             s.Do("tap OK", "type txtEmail " + Sample);
-            Assert.True(s.WaitFor(() => Shown(s, "lblInfo")?.Contains("Welcome existing JalvaNo user") == true));
+            Assert.True(s.WaitFor(() => s.Shown("lblInfo")?.Contains("Welcome existing JalvaNo user") == true));
 
             s.Do("tap Login");
-            Assert.Contains("Please enter both userid and password", Shown(s, "lblError"));
+            Assert.Contains("Please enter both userid and password", s.Shown("lblError"));
             s.Do("tap Forgot Password");
             Assert.True(s.WaitFor(() => Phone.Toasts.Contains("New password sent on SMS/Email")));
             s.Do("type txtPassword wrong", "tap Login");
-            Assert.True(s.WaitFor(() => Shown(s, "lblError")?.Contains("Invalid login credentials") == true));
+            Assert.True(s.WaitFor(() => s.Shown("lblError")?.Contains("Invalid login credentials") == true));
             Assert.IsType<LoginPage>(s.Page);
 
             LogIn(s, typeof(HomePage));
             Assert.Equal("Hi! Sample User", Title(s));
             var token = s.Get(() => (string)XF.Application.Current.Properties["AuthToken"]);
-            Assert.StartsWith(Sample, Encoding(token));
+            Assert.StartsWith(Sample, Verb.Decode(token)[0]);
         }
-
-        static string Encoding(string token) => System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(Uri.UnescapeDataString(token)));
 
         [Fact]
         public void Login_from_Favorites_goes_on_to_the_favorites()
@@ -156,9 +153,9 @@ namespace ValmeRia.Tests
         {
             var s = Register();
             s.Do("type txtFullName Asha Verma", "type txtEmail " + Sample, "type txtPassword secret1", "tap Create Account");
-            Assert.Contains("Please enter full name, email, mobile and password", Shown(s, "lblError"));
+            Assert.Contains("Please enter full name, email, mobile and password", s.Shown("lblError"));
             s.Do("type txtMobile 9000000099", "tap Create Account");
-            Assert.True(s.WaitFor(() => Shown(s, "lblError")?.Contains("This email is already registered") == true));
+            Assert.True(s.WaitFor(() => s.Shown("lblError")?.Contains("This email is already registered") == true));
             Assert.IsType<RegisterPage>(s.Page);
         }
 
@@ -167,14 +164,14 @@ namespace ValmeRia.Tests
         {
             var s = Home();
             s.Do("tap Pricing & Purchase");
-            Assert.True(s.WaitFor(() => Shown(s, "btnYearly") != null && Web(s).Contains("loaded: ")));
+            Assert.True(s.WaitFor(() => s.Shown("btnYearly") != null && Web(s).Contains("loaded: ")));
             Assert.Contains("/megadigest/packheadlines.aspx | loaded: ", Web(s));
             Assert.Contains("Headlines Monthly: full text of every reported judgment for 30 days", Body(s, "hmPack1"));
-            Assert.EndsWith("[Proceed To Purchase]", Shown(s, "btnYearly"));
+            Assert.EndsWith("[Proceed To Purchase]", s.Shown("btnYearly"));
             s.Do("tap Proceed To Purchase");
             Assert.IsType<LoginPage>(s.Page);
             LogIn(s, typeof(PackagePage));
-            Assert.True(s.WaitFor(() => Shown(s, "btnYearly")?.EndsWith("[Proceed To Pay]") == true));
+            Assert.True(s.WaitFor(() => s.Shown("btnYearly")?.EndsWith("[Proceed To Pay]") == true));
             s.Do("tap Proceed To Pay");
             Assert.True(s.WaitFor(() => Phone.Page is PaymentPage));
         }
@@ -183,7 +180,7 @@ namespace ValmeRia.Tests
         static void Pay(AppSession s)
         {
             s.Do("tap Pricing & Purchase");
-            Assert.True(s.WaitFor(() => Shown(s, "btnYearly")?.EndsWith("[Proceed To Pay]") == true));
+            Assert.True(s.WaitFor(() => s.Shown("btnYearly")?.EndsWith("[Proceed To Pay]") == true));
             s.Do("tap Proceed To Pay");
             Assert.True(s.WaitFor(() => Phone.Page is PaymentPage && Web(s).Contains("loaded: ")));
         }
@@ -198,7 +195,7 @@ namespace ValmeRia.Tests
             Assert.Contains("/API/transactionHandler.aspx?v=", Web(s));
             Assert.Contains("Account: " + Sample + " Package: Headlines Yearly", Body(s, "hmCaroView"));
             Assert.Contains("Payment not received", Body(s, "hmCaroView"));
-            Assert.Null(Shown(s, "btnSuccess"));
+            Assert.Null(s.Shown("btnSuccess"));
         }
 
         [Fact]
@@ -213,16 +210,16 @@ namespace ValmeRia.Tests
             LogIn(s, typeof(HomePage), email, "secret2");
             Pay(s);
             Assert.Contains("Transaction Successful", Body(s, "hmCaroView"));
-            Assert.True(s.WaitFor(() => Shown(s, "btnSuccess")?.EndsWith("[Back To Home]") == true));
+            Assert.True(s.WaitFor(() => s.Shown("btnSuccess")?.EndsWith("[Back To Home]") == true));
             s.Do("tap Back To Home");
             Assert.IsType<HomePage>(s.Page);
 
             s.Do("tap headlines.png", "tap searchbar.png");
             SearchTests.Search(s, "bail");
             s.Do("tap 1 Full Text");
-            Assert.True(s.WaitFor(() => Phone.Page is PackagePage && Shown(s, "btnYearly") != null));
+            Assert.True(s.WaitFor(() => Phone.Page is PackagePage && s.Shown("btnYearly") != null));
             s.Do("tap Proceed To Pay");
-            Assert.True(s.WaitFor(() => Shown(s, "btnSuccess")?.EndsWith("[View Judgment]") == true));
+            Assert.True(s.WaitFor(() => s.Shown("btnSuccess")?.EndsWith("[View Judgment]") == true));
             s.Do("tap View Judgment");
             Assert.True(s.WaitFor(() => Phone.Page is JudgmentPage && Web(s).Contains("loaded: ")));
             Assert.Contains("/JudgementMD.aspx?v=", Web(s));

@@ -2,7 +2,10 @@
 // free port); each session is a fresh phone (its own home folder) with the app launched on it,
 // driven with the device program's commands, the same lines a user types (stubs/Device).
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Android.App;
 using DeviceProgram;
 using LegalReportsServer;
@@ -35,6 +38,16 @@ namespace ValmeRia.Tests
 
         /// <summary>The screen as the device program prints it.</summary>
         public string Screen => DeviceProgram.Screen.Describe();
+
+        /// <summary>The texts of the list rows on screen ("a | b | c"), as the device program prints them.</summary>
+        public List<string> Rows => Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^ {4}\d+\. ")).Select(l => l.Substring(l.IndexOf(". ") + 2)).ToList();
+
+        /// <summary>The screen line of the element with this name, or null.</summary>
+        public string Shown(string name) => Screen.Split('\n').SingleOrDefault(l => l.Contains(" " + name + ": "));
+
+        /// <summary>On the login screen: types the email and password (the sample account's) and taps Login.</summary>
+        public AppSession LogIn(string email = "sample@legalreports.example", string password = "sample123") =>
+            Do("type txtEmail " + email, "type txtPassword " + password, "tap Login");
 
         /// <summary>Runs command lines as the device program does, each until the app is idle; a line
         /// that can't be done on the screen throws CommandException.</summary>

@@ -27,8 +27,7 @@ namespace ValmeRia.Tests
         static bool Rows(int count) => Screen.Rows().Count == count;
 
         // What row n (from 1) shows, as the device program prints it.
-        static string Row(AppSession s, int n) =>
-            s.Screen.Split('\n').FirstOrDefault(l => l.StartsWith($"    {n}. "))?.Substring($"    {n}. ".Length) ?? "";
+        static string Row(AppSession s, int n) => s.Rows.ElementAtOrDefault(n - 1) ?? "";
 
         static void ChooseCourt(AppSession s, string opener, string court)
         {
@@ -41,7 +40,7 @@ namespace ValmeRia.Tests
         static void LogIn(AppSession s, string email, string password)
         {
             Assert.True(s.WaitFor(() => s.Page is LoginPage));
-            s.Do("type txtEmail " + email, "type txtPassword " + password, "tap Login");
+            s.LogIn(email, password);
         }
 
         static string SharedText(Intent intent)

@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
+using LegalReportsServer;
 using ValmeRia.Models;
 using ValmeRia.Services;
 using Xunit;
@@ -18,13 +19,6 @@ namespace ValmeRia.Tests
     [Collection("VALMERIA_API_URL")]
     public class MDSystemServiceTests
     {
-        // What the server does with a verb: unescape, Base64, UTF-8, split.
-        static string[] Decode(string verb)
-        {
-            string text = Encoding.UTF8.GetString(Convert.FromBase64String(Uri.UnescapeDataString(verb)));
-            return text.Split(new[] { "-END_FIELD-" }, StringSplitOptions.None);
-        }
-
         [Fact]
         public void SearchVerbCarriesItsElevenFieldsInOrder()
         {
@@ -33,7 +27,7 @@ namespace ValmeRia.Tests
             // As SearchPage calls it, with names.
             string verb = service.MakeEncryptedVerb(query, LangID: 3, LfQueryType.Main, BgColor: 0, BgColor2: 0, LastDoc: "D", LastDocURL: "MEGADIG", FilDat: 0, LastAct: "F", LastPara: "FAPI", CPLMode: "V");
 
-            Assert.Equal(new[] { query, "3", "2", "0", "0", "D", "MEGADIG", "0", "F", "FAPI", "V" }, Decode(verb));
+            Assert.Equal(new[] { query, "3", "2", "0", "0", "D", "MEGADIG", "0", "F", "FAPI", "V" }, Verb.Decode(verb));
             Assert.DoesNotContain("+", verb);
             Assert.DoesNotContain("=", verb);
             Assert.DoesNotContain("/", verb);
@@ -44,7 +38,7 @@ namespace ValmeRia.Tests
         {
             string verb = new MDSystemService().MakeEncryptedVerb("(BS123):Record", 1, LfQueryType.Docid, 0, 0, "R", "HEADLINES", 0, "F", "HMKAPIHD");
 
-            string[] fields = Decode(verb);
+            string[] fields = Verb.Decode(verb);
             Assert.Equal(11, fields.Length);
             Assert.Equal("(BS123):Record", fields[0]);
             Assert.Equal("3", fields[2]);
@@ -56,7 +50,7 @@ namespace ValmeRia.Tests
         {
             string verb = new MDSystemService().GetPaymentVerb("user@mail.example", "HEADLINESYEARLY");
 
-            Assert.Equal(new[] { "PAY", "user@mail.example", "HEADLINESYEARLY" }, Decode(verb));
+            Assert.Equal(new[] { "PAY", "user@mail.example", "HEADLINESYEARLY" }, Verb.Decode(verb));
         }
 
         [Fact]
@@ -65,7 +59,7 @@ namespace ValmeRia.Tests
             string query = "(naïve):IMP AND ($apos$Delhi High$apos$):Court";
             string verb = new MDSystemService().MakeEncryptedVerb(query, 1, LfQueryType.Main, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
 
-            Assert.Equal(query, Decode(verb)[0]);
+            Assert.Equal(query, Verb.Decode(verb)[0]);
             Assert.Equal(query, MDSystemService.DecodeVerb(verb)[0]);
         }
 

@@ -19,13 +19,6 @@ namespace ValmeRia.Tests
 
         static AppSession Home(string server = null) => new AppSession(server).Do("tap homeicon.png");
 
-        static void LogIn(AppSession s) =>
-            s.Do("type txtEmail sample@legalreports.example", "type txtPassword sample123", "tap Login");
-
-        // The rows on screen as the device program prints them.
-        static string[] Rows(AppSession s) =>
-            s.Screen.Split('\n').Where(l => Regex.IsMatch(l, @"^ {4}\d+\. ")).Select(l => l.Substring(l.IndexOf(". ") + 2)).ToArray();
-
         static void WaitRows(AppSession s, int count) => Assert.True(s.WaitFor(() => Screen.Rows().Count == count), s.Screen);
 
         static void WaitPage<T>(AppSession s) => Assert.True(s.WaitFor(() => Phone.Page is T), s.Screen);
@@ -48,7 +41,7 @@ namespace ValmeRia.Tests
             WaitRows(s, 20);
             s.Do("tap 1 Full Text");
             WaitPage<LoginPage>(s);
-            LogIn(s);
+            s.LogIn();
             WaitPage<PackagePage>(s);
             // The licence check always refuses, so the screen is opened as the pages open it when it passes.
             var service = new JalvaNoService();
@@ -73,19 +66,19 @@ namespace ValmeRia.Tests
             {
                 var s = Home(StandInServer.AddressOf(server)).Do("tap favorites");
                 WaitPage<LoginPage>(s);
-                LogIn(s);
+                s.LogIn();
                 WaitPage<FavoritesPage>(s);
                 WaitRows(s, 2);
-                var rows = Rows(s);
+                var rows = s.Rows;
                 Assert.StartsWith("28-06-2025 | Court appoints arbitrator when the company stalls for months |", rows[0]);
                 Assert.StartsWith("30-06-2025 | Supreme Court to hear pleas on online gaming tax next week |", rows[1]);
                 s.Do("tap 1 Share");
                 Assert.Equal("JalvaNo Headlines \r\nCourt appoints arbitrator when the company stalls for months\r\nJalvaNo Doc Id # 1010", LastShare);
                 Toast(s, "Favorite removed", "tap 2 Unfavorite");
-                Assert.Equal(rows.Take(1), Rows(s));
+                Assert.Equal(rows.Take(1), s.Rows);
                 s.Do("tap homeicon.png", "tap favorites");
                 WaitRows(s, 1);
-                Assert.Equal(rows.Take(1), Rows(s));
+                Assert.Equal(rows.Take(1), s.Rows);
                 s.Do("tap 1 Full Text");
                 WaitPage<PackagePage>(s);
             }
@@ -109,7 +102,7 @@ namespace ValmeRia.Tests
                 WaitRows(s, count);
                 s.Do("scroll");
                 Assert.Equal(count, Screen.Rows().Count);
-                Assert.Equal($"{title} | [share.png] | [Share] | [doc.png] | [{read}]", Rows(s)[row - 1]);
+                Assert.Equal($"{title} | [share.png] | [Share] | [doc.png] | [{read}]", s.Rows[row - 1]);
                 s.Do($"tap {row} Share");
                 var shared = Regex.Match(LastShare, $"^JalvaNo Headlines \r\n{Regex.Escape(title)}\r\n(http://127\\.0\\.0\\.1:\\d+/content/{page})$");
                 Assert.True(shared.Success, LastShare);
@@ -131,13 +124,13 @@ namespace ValmeRia.Tests
             s.Do("scroll");
             WaitRows(s, 25);
             s.Do("scroll");
-            Assert.Equal(25, Rows(s).Distinct().Count());
-            Assert.StartsWith("29-06-2025 | Bail cannot be refused merely because the charge sheet is long |", Rows(s)[0]);
+            Assert.Equal(25, s.Rows.Distinct().Count());
+            Assert.StartsWith("29-06-2025 | Bail cannot be refused merely because the charge sheet is long |", s.Rows[0]);
             s.Do("tap 1 Share");
             Assert.Equal("JalvaNo Headlines \r\nBail cannot be refused merely because the charge sheet is long\r\n\r\nJalvaNo DocId # 1001", LastShare);
             s.Do("tap 1 Full Text");
             WaitPage<LoginPage>(s);
-            LogIn(s);
+            s.LogIn();
             WaitPage<PackagePage>(s);
             Assert.DoesNotContain(s.Page.Navigation.NavigationStack, p => p is LoginPage);
         }
@@ -147,7 +140,7 @@ namespace ValmeRia.Tests
         {
             var s = Home().Do("tap Reprints");
             WaitPage<LoginPage>(s);
-            LogIn(s);
+            s.LogIn();
             WaitPage<HomePage>(s);
             Assert.StartsWith("== Hi! Sample User (HomePage", s.Screen);
             s.Do("tap Reprints");
@@ -157,7 +150,7 @@ namespace ValmeRia.Tests
                 "07-06-2025 | JalvaNo Doc Id 1019 | [share.png] | [Share] | [doc.png] | [Reprint]",
                 "19-05-2025 | JalvaNo Doc Id 1010 | [share.png] | [Share] | [doc.png] | [Reprint]",
                 "02-05-2025 | JalvaNo Doc Id 1003 | [share.png] | [Share] | [doc.png] | [Reprint]",
-            }, Rows(s));
+            }, s.Rows);
             s.Do("tap 2 Share");
             Assert.Equal("JalvaNo Headlines \r\nJalvaNo Doc Id 1010\r\n", LastShare);
             s.Do("tap 2 Reprint");

@@ -17,36 +17,30 @@ namespace ValmeRia.Tests
             Assert.True(s.WaitFor(() => Phone.Page is HitlistVPage && Screen.Rows().Count > 0), words);
         }
 
-        // The texts of the numbered rows on screen ("a | b | c").
-        static List<string> Rows(AppSession s) => s.Screen.Split('\n')
-            .Where(l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^    \d+\. ")).Select(l => l.Substring(l.IndexOf(". ") + 2)).ToList();
-
-        static string Shown(AppSession s, string name) => s.Screen.Split('\n').Single(l => l.Contains(" " + name + ": "));
-
         [Fact]
         public void Search_enables_the_button_keeps_a_draft_limits_years_finds_hits_and_keeps_history()
         {
             var s = new AppSession();
             s.Do("tap searchbar.png");
-            Assert.EndsWith("[searchicongray.png] (disabled)", Shown(s, "btnSearch"));
+            Assert.EndsWith("[searchicongray.png] (disabled)", s.Shown("btnSearch"));
             Assert.Contains("No recent queries found", s.Screen);
             s.Do("type txtHeadnote bail", "back", "tap searchbar.png");
             Assert.IsType<SearchPage>(s.Page);
-            Assert.EndsWith("\"bail\"", Shown(s, "txtHeadnote"));
-            Assert.EndsWith("[searchicon.png]", Shown(s, "btnSearch"));
+            Assert.EndsWith("\"bail\"", s.Shown("txtHeadnote"));
+            Assert.EndsWith("[searchicon.png]", s.Shown("btnSearch"));
 
             s.Do("slide rangeSlider 2019 2026", "tap btnSearch");
             Assert.True(s.WaitFor(() => Phone.Page is HitlistVPage && Screen.Rows().Count == 2));
             Assert.Contains("2 Headlines found", s.Screen);
-            Assert.DoesNotContain(Rows(s), r => r.Contains("# 1012"));
+            Assert.DoesNotContain(s.Rows, r => r.Contains("# 1012"));
 
             s.Do("back", "type txtHeadnote nosuchword", "tap btnSearch");
             Assert.True(s.WaitFor(() => Phone.Alert != null));
             Assert.Contains("did not find any headnote matching your query", Phone.Alert.Message);
             s.Do("tap OK");
-            Assert.Equal(new[] { "bail" }, Rows(s));
+            Assert.Equal(new[] { "bail" }, s.Rows);
             s.Do("tap 1");
-            Assert.EndsWith("\"bail\"", Shown(s, "txtHeadnote"));
+            Assert.EndsWith("\"bail\"", s.Shown("txtHeadnote"));
             s.Do("tap help.png");
             Assert.IsType<HelpPage>(s.Page);
         }
@@ -61,18 +55,18 @@ namespace ValmeRia.Tests
                 Search(s, words);
                 s.Do("back");
             }
-            Assert.Equal(new[] { "bail", "tenancy" }, Rows(s));
+            Assert.Equal(new[] { "bail", "tenancy" }, s.Rows);
 
             s.Do("back");
             s.Get(() => XF.Application.Current.Properties["QueryHistory"] = string.Join("#EOR#", Enumerable.Range(1, 30).Select(i => $"old{i}#EOC#1/1/2026 10:0{i % 10}")));
             s.Do("tap searchbar.png");
-            Assert.Equal("old30", Rows(s).First());
+            Assert.Equal("old30", s.Rows.First());
             foreach (var words in new[] { "tenancy", "tenancy" })
             {
                 Search(s, words);
                 s.Do("back");
             }
-            var rows = Rows(s);
+            var rows = s.Rows;
             Assert.Equal(30, rows.Count);
             Assert.Equal(new[] { "tenancy", "old30" }, rows.Take(2));
             Assert.Equal("old2", rows.Last());
@@ -106,7 +100,7 @@ namespace ValmeRia.Tests
             s.Do("tap searchbar.png");
             Search(s, "the");
             Assert.Contains("18 Headlines found, sorted by Relevancy", s.Screen);
-            var rows = Rows(s);
+            var rows = s.Rows;
             Assert.Equal(10, rows.Count);
             Assert.StartsWith("[Share] | [doc.png] | [Full Text] | Supreme Court | P. N. Rao, J. | 12-01-2005 | Land acquisition - Compensation", rows[0]);
             Assert.EndsWith("| Legal Reports Weekly 2005, Vol. 7 | © JalvaNo Doc Id # 1007 | Page 1", rows[0]);
@@ -115,13 +109,13 @@ namespace ValmeRia.Tests
 
             s.Do("scroll");
             Assert.True(s.WaitFor(() => Screen.Rows().Count == 18));
-            Assert.EndsWith("# 1023 | Page 18", Rows(s).Last());
+            Assert.EndsWith("# 1023 | Page 18", s.Rows.Last());
 
             s.Do("tap Sort By Date");
-            Assert.True(s.WaitFor(() => Screen.Rows().Count == 10 && Rows(s)[0].Contains("# 1009 ")));
+            Assert.True(s.WaitFor(() => Screen.Rows().Count == 10 && s.Rows[0].Contains("# 1009 ")));
             Assert.Contains("18 Headlines found, sorted by Date", s.Screen);
             s.Do("tap Sort By Relevance");
-            Assert.True(s.WaitFor(() => Rows(s)[0].Contains("# 1007 ")));
+            Assert.True(s.WaitFor(() => s.Rows[0].Contains("# 1007 ")));
             Assert.Contains("sorted by Relevancy", s.Screen);
 
             s.Do("tap 2 Share");
@@ -144,7 +138,7 @@ namespace ValmeRia.Tests
             Assert.True(s.WaitFor(() => Phone.Page is HitlistVPage && Screen.Rows().Count > 0));
             s.Do("tap 1 Full Text");
             Assert.True(s.WaitFor(() => Phone.Page is LoginPage));
-            s.Do("type txtEmail sample@legalreports.example", "type txtPassword sample123", "tap Login");
+            s.LogIn();
             Assert.True(s.WaitFor(() => Phone.Page is PackagePage));
             Assert.Contains("[Proceed To Pay]", s.Screen);
         }
