@@ -9,7 +9,7 @@ using Firebase.Messaging;
 using Android.Util;
 using Android.Widget;
 
-
+[assembly: Xamarin.Forms.Dependency(typeof(ValmeRia.Droid.AzureHelper))]
 namespace ValmeRia.Droid
 {
     /// <summary>

@@ -98,7 +98,7 @@ namespace ValmeRia.Tests
             var s = new AppSession();
             Assert.True(s.WaitFor(() => Phone.Lines.Any(l => l.EndsWith(" template defaultTemplate tags generalLaw"))));
             var token = Phone.Lines.First(l => l.StartsWith("hub: registered fcm-")).Split(' ')[2];
-            s.Get(() => { new AzureHelper().SendRegistrationToServer(token, new[] { "criminal", "rent" }); return 0; });
+            s.Get(() => { XF.DependencyService.Get<IAzureMessaging>().SendRegistrationToServer(token, new[] { "criminal", "rent" }); return 0; });
             Assert.Contains($"hub: registered {token} template defaultTemplate tags criminal,rent", Phone.Lines);
             Assert.Equal("Registration Success", Phone.Toasts.Last());
             Phone.Push(new System.Collections.Generic.Dictionary<string, string>

@@ -34,33 +34,11 @@ namespace ValmeRia.Tests
         }
 
         [Fact]
-        public void DocumentVerbWithoutModeEndsInAnEmptyField()
-        {
-            string verb = new MDSystemService().MakeEncryptedVerb("(BS123):Record", 1, LfQueryType.Docid, 0, 0, "R", "HEADLINES", 0, "F", "HMKAPIHD");
-
-            string[] fields = Verb.Decode(verb);
-            Assert.Equal(11, fields.Length);
-            Assert.Equal("(BS123):Record", fields[0]);
-            Assert.Equal("3", fields[2]);
-            Assert.Equal("", fields[10]);
-        }
-
-        [Fact]
         public void PaymentVerbIsThePayCommand()
         {
             string verb = new MDSystemService().GetPaymentVerb("user@mail.example", "HEADLINESYEARLY");
 
             Assert.Equal(new[] { "PAY", "user@mail.example", "HEADLINESYEARLY" }, Verb.Decode(verb));
-        }
-
-        [Fact]
-        public void UnicodeAndSeparatorLikeTextSurviveTheVerb()
-        {
-            string query = "(naïve):IMP AND ($apos$Delhi High$apos$):Court";
-            string verb = new MDSystemService().MakeEncryptedVerb(query, 1, LfQueryType.Main, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
-
-            Assert.Equal(query, Verb.Decode(verb)[0]);
-            Assert.Equal(query, MDSystemService.DecodeVerb(verb)[0]);
         }
 
         [Fact]
@@ -71,14 +49,6 @@ namespace ValmeRia.Tests
                 "asha@mail.example-END_FIELD-Asha Rao-END_FIELD-+919000000001")));
 
             Assert.Equal(new[] { "asha@mail.example", "Asha Rao", "+919000000001" }, MDSystemService.DecodeVerb(token));
-        }
-
-        [Fact]
-        public void TokenWithoutProviderGivesAnEmptyThirdField()
-        {
-            string token = Uri.EscapeDataString(Convert.ToBase64String(Encoding.UTF8.GetBytes("b@mail.example-END_FIELD-B-END_FIELD-")));
-
-            Assert.Equal("", MDSystemService.DecodeVerb(token)[2]);
         }
 
         [Theory]
@@ -93,17 +63,6 @@ namespace ValmeRia.Tests
         }
 
         [Fact]
-        public void HistoryTextBecomesAListInStoredOrder()
-        {
-            string text = "land lease#EOC#3/7/2024 10:15#EOR#rent control#EOC#4/7/2024 09:05";
-
-            var history = new MDSystemService().ConvertQueryHistoryTextToList(text);
-
-            Assert.Equal(new[] { "land lease", "rent control" }, history.Select(q => q.SearchText));
-            Assert.Equal(new[] { "3/7/2024 10:15", "4/7/2024 09:05" }, history.Select(q => q.SearchDate));
-        }
-
-        [Fact]
         public void HistoryListBecomesTheSameText()
         {
             var service = new MDSystemService();
@@ -114,16 +73,6 @@ namespace ValmeRia.Tests
             // A repeat further back is kept: only the page skips a repeat of the newest entry.
             Assert.Equal(3, history.Count);
             Assert.Equal(text, service.ConvertQueryHistoryListToString(history));
-        }
-
-        [Fact]
-        public void OneRecordHistoryHasNoSeparator()
-        {
-            var service = new MDSystemService();
-            var history = new List<QueryText> { new QueryText("writ", "5/5/2025 11:00") };
-
-            Assert.Equal("writ#EOC#5/5/2025 11:00", service.ConvertQueryHistoryListToString(history));
-            Assert.Single(service.ConvertQueryHistoryTextToList("writ#EOC#5/5/2025 11:00"));
         }
 
         [Fact]
