@@ -584,6 +584,7 @@ namespace ValmeRia
         private async void toolbarSort_Clicked(object sender, EventArgs e)
         {
             ToolbarItem tb = (ToolbarItem)sender;
+            m_CurrentPage = 1;
             // ClassId holds the sort to apply on this tap. It is flipped after the reload so the
             // next tap applies the other sort.
             if (tb.ClassId == "D")

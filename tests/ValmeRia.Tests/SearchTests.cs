@@ -113,6 +113,7 @@ namespace ValmeRia.Tests
 
             s.Do("tap Sort By Date");
             Assert.True(s.WaitFor(() => Screen.Rows().Count == 10 && s.Rows[0].Contains("# 1009 ")));
+            Assert.EndsWith("| Page 1", s.Rows[0]);
             Assert.Contains("18 Headlines found, sorted by Date", s.Screen);
             s.Do("tap Sort By Relevance");
             Assert.True(s.WaitFor(() => s.Rows[0].Contains("# 1007 ")));
