@@ -227,9 +227,9 @@ namespace ValmeRia
             for (int i = 0; i < hitStart.Length; i++)
             {
                 hitSegments = hitStart[i].Split(new[] { hitSegmentTag }, StringSplitOptions.RemoveEmptyEntries);
-                // Records with two or more fields are read as headlines. Anything shorter, such as
+                // Records with all five fields are read as headlines. Anything shorter, such as
                 // a message-only reply, becomes a single plain headnote and sets m_Matches to 1.
-                if (hitSegments.Length >= 2)
+                if (hitSegments.Length >= 5)
                 {
                     Color bgcol;
                     bool bgnodefault = false;
@@ -237,8 +237,6 @@ namespace ValmeRia
                     // the whole page load fails.
                     gaveLf = Convert.ToInt64(hitSegments[0]);
                     string hdnDocURL = hitSegments[1].Trim();
-                    // Indexes 3 and 4 are read here although the check above only requires two
-                    // fields, so a record with two or three fields throws.
                     string col = hitSegments[3].Trim();
                     // An empty or white colour counts as "no colour", so such rows may take the
                     // striped grey below; any other value is kept as sent.

@@ -237,10 +237,9 @@ namespace ValmeRia
             {
 
                 string[] resultCategories = resultsParent[i].Split(splitElem, StringSplitOptions.RemoveEmptyEntries);
-                // A record with at least two fields is read as document id, URL and HTML text.
-                // Convert.ToInt64 throws when the first field is not numeric, and index 2 throws
-                // when only two fields are present.
-                if (resultCategories.Length >= 2)
+                // A record with at least three fields is read as document id, URL and HTML text.
+                // Convert.ToInt64 throws when the first field is not numeric.
+                if (resultCategories.Length >= 3)
                 {
                     long docId = Convert.ToInt64(resultCategories[0]);
                     var docURL = resultCategories[1].Trim();

@@ -215,7 +215,7 @@ namespace ValmeRia
                 var words = lines[i].Split(StringSeparators1, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
                 // Fields are expected in the order id, document URL, headnote text, separated by
                 // "-END_FIELD-".
-                if (words.Length >= 2)
+                if (words.Length >= 3)
                 {
                     // Convert.ToInt64 throws FormatException if the id field is not numeric.
                     long _headlineId = Convert.ToInt64(words[0]);

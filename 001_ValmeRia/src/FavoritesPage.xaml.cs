@@ -216,8 +216,7 @@ namespace ValmeRia
         /// <summary>
         /// Each record holds fields separated by "-END_FIELD-". The fields are used as headline id,
         /// document id, headnote text, then index 4 as the favorite id and index 5 as the publish
-        /// date. Any record that passes the length check must have at least six fields, or
-        /// fields[4] and fields[5] throw. The Convert calls throw on non-numeric ids.
+        /// date, so a record needs six fields to be read. The Convert calls throw on non-numeric ids.
         /// </summary>
         async Task<ObservableCollection<Headnote>> FillPageBucketsInfinite(string hitResult)
         {
@@ -235,7 +234,7 @@ namespace ValmeRia
                 lfDocId = 0;
                 favoriteId = 0;
                 string[] fields = lines[i].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
-                if (fields.Length >= 2)
+                if (fields.Length >= 6)
                 {
                     Int64 docId = Convert.ToInt64(fields[0]);
                     lfDocId = Convert.ToInt32(fields[1]);
@@ -274,7 +273,7 @@ namespace ValmeRia
                 }
                 else
                 {
-                    // A record with fewer than two fields is shown as a plain text row with zero
+                    // A record with fewer than six fields is shown as a plain text row with zero
                     // ids. This row can carry a server message such as "no matches".
                     m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
                     m_Matches = 1;
@@ -414,9 +413,9 @@ namespace ValmeRia
                         HeadlinesItems.Remove(headnote);
                         break;
                     }
+                    // The toast is shown only when the server reported a deletion.
+                    DependencyService.Get<IMessage>().ShortAlert("Favorite removed");
                 }
-                // The toast is shown whether or not the server reported a deletion.
-                DependencyService.Get<IMessage>().ShortAlert("Favorite removed");
             }
             catch (Exception)
             {

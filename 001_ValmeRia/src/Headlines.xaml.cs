@@ -365,7 +365,7 @@ namespace ValmeRia
         /// Parses the server's text format. Records are separated by "-END_OF_RECORD-" plus CRLF
         /// and fields by "-END_FIELD-". Field 0 is "headlineId:lfDocId", and fields 1 and 3 to 9
         /// are text, background hex, four booleans, publish date and document URL. A row with fewer
-        /// than 9 fields becomes a plain message item.
+        /// than 10 fields becomes a plain message item.
         /// </summary>
         private async Task<ObservableCollection<Headnote> > FillPageBucketsInfinite(string hitResult)
         {
@@ -385,9 +385,8 @@ namespace ValmeRia
             for (int i = 0; i < vals.Length; i++)
             {
                 var dataRow = vals[i].Split(sepData, StringSplitOptions.RemoveEmptyEntries);
-                // At least 9 fields pass this check, but dataRow[9] is read below, so a full row
-                // needs 10 fields.
-                if (dataRow.Length >= 9)
+                // A full row has 10 fields; dataRow[9] is read below.
+                if (dataRow.Length >= 10)
                 {
 
                     var dataIdentifier = dataRow[0].Split(sepTag, StringSplitOptions.RemoveEmptyEntries);
@@ -659,14 +658,15 @@ namespace ValmeRia
 
         private async void ToolbarItem_Clicked(object sender, EventArgs e)
         {
-            var court = "All Court";
+            var court = "All Courts";
             // An existing SearchPage in the stack is reused, with its court reset, rather than a
-            // new one being created.
+            // new one being created; it is taken out of the stack before it is pushed again.
             var pages = Navigation.NavigationStack.Where(p => p is SearchPage).ToList();
             if (pages.Count > 0)
             {
                 SearchPage page = (SearchPage)pages[0];
                 page.SelectedCourt = court;
+                Navigation.RemovePage(page);
                 await Navigation.PushAsync(page);
             }
             else
@@ -713,8 +713,9 @@ namespace ValmeRia
                 long val;
                 long.TryParse(xml, out val);
 
-                // The confirmation toast is shown regardless of the save response.
-                DependencyService.Get<IMessage>().LongAlert("Marked as favorite");
+                // The confirmation toast is shown only when the server saved the favorite.
+                if (val > 0)
+                    DependencyService.Get<IMessage>().LongAlert("Marked as favorite");
             }
             else
             {

@@ -151,8 +151,7 @@ namespace ValmeRia
             // One headnote per page, so the page count equals the number of matches.
             m_TotalPages = m_Matches;
 
-            // With a single match the buttons keep their previous state and no verbs are built, so
-            // Prev and Next must not be relied on in that case.
+            // With a single match both buttons are disabled and no verbs are built.
             if (m_TotalPages > 1)
             {
                 if (m_PageInit == 1)
@@ -191,6 +190,15 @@ namespace ValmeRia
                 m_VerbPrev = m_HMSysService.MakeEncryptedVerb(m_CplQuery, m_PagePrevious, LfQueryType.Main,
                     0, 0, "R", "ALNEREL", 0, "F", "FAPI");
 
+            }
+            else
+            {
+                m_PagePreviousVisible = false;
+                btnPrev.Source = "previousdis.png";
+                btnPrev.IsEnabled = false;
+                m_PageNextVisible = false;
+                btnNext.Source = "nextdis.png";
+                btnNext.IsEnabled = false;
             }
             txtFooter.Text = "Go to " + m_PageInit.ToString() + " of " + m_Matches.ToString();
         }
@@ -384,14 +392,11 @@ namespace ValmeRia
             {
                 if (Device.RuntimePlatform == "UWP")
                 {
-                    // On UWP the prompt runs inside a fire-and-forget main-thread callback.
-                    // gotoString is read before the user answers, so it is normally still empty at
-                    // the check below.
-                    Device.BeginInvokeOnMainThread(async () =>
-                    {
-                        gotoString = await DisplayPromptAsync("Goto Page", "Enter page number between 1 and " + m_Matches.ToString(), "OK", "Cancel",
-               null, -1, Keyboard.Numeric, "");
-                    });
+                    // On UWP the prompt runs on the main thread; its answer is awaited before the
+                    // check below.
+                    gotoString = await Device.InvokeOnMainThreadAsync(() =>
+                        DisplayPromptAsync("Goto Page", "Enter page number between 1 and " + m_Matches.ToString(), "OK", "Cancel",
+               null, -1, Keyboard.Numeric, ""));
                 }
                 else
                 {

@@ -560,13 +560,13 @@ namespace ValmeRia
             // empty string means the parser adds no items.
             if (hitlistResult.ToString().Equals("ERRORNET"))
             {
-                base.IsBusy = false;
+                IsFetching = false;
                 await DisplayAlert("Headlines", "No Internet", "OK");
                 return "";
             }
             else if (hitlistResult.ToString().Equals("ERROR"))
             {
-                base.IsBusy = false;
+                IsFetching = false;
                 await DisplayAlert("Headlines", "Server is busy. Please try again.", "OK");
                 return "";
             }
@@ -591,8 +591,10 @@ namespace ValmeRia
             {
                 this.SortType = "D";
 
-                // The sort is restarted from page 1 under the new SortType.
+                // The sort is restarted from page 1 under the new SortType. A failed fetch keeps
+                // the list and the previous sort.
                 m_HitContent = await FetchHitlistPage(1);
+                if (m_HitContent == "") { this.SortType = "R"; return; }
                 
                 var items = await FillPageBucketsInfinite(m_HitContent);
 
@@ -610,6 +612,7 @@ namespace ValmeRia
                 this.SortType = "R";
 
                 m_HitContent = await FetchHitlistPage(1);
+                if (m_HitContent == "") { this.SortType = "D"; return; }
 
                 var items = await FillPageBucketsInfinite(m_HitContent);
 

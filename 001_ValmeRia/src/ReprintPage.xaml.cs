@@ -150,18 +150,22 @@ namespace ValmeRia
             m_HitContent = await m_HMSysService.ApiFetchReprintsPage(1);
             if (m_HitContent.ToString().Equals("ERRORNET"))
             {
+                SetUIBusy(false);
+                IsFetching = false;
                 await DisplayAlert("Headlines", "No Internet", "OK");
                 return;
             }
             else if (m_HitContent.ToString().Equals("ERROR"))
             {
+                SetUIBusy(false);
+                IsFetching = false;
                 await DisplayAlert("Headlines", "Server is busy. Please try again.", "OK");
                 return;
             }
             var headNotes = await FillPageBucketsInfinite(m_HitContent);
             HeadlinesItems.AddRange(headNotes);
             // The list is bound to HeadlinesItems only after the first page arrives. On an error
-            // return it stays unbound and the busy state stays set.
+            // return it stays unbound.
             lstHeadlines.BindingContext = this;
             lstHeadlines.SetBinding(ItemsView<Cell>.ItemsSourceProperty, "HeadlinesItems");
             SetUIBusy(false);
@@ -233,10 +237,10 @@ namespace ValmeRia
             for (i = 0; i < lines.Length; i++)
             {
                 string[] fields = lines[i].Split(fieldSeperator, StringSplitOptions.RemoveEmptyEntries);
-                // A record with two or more fields is read as id, document id, display id, an
-                // unused field, then publish date at index 4. Fewer than five fields throws on
-                // fields[4], and a non-numeric id throws in Convert.ToInt64.
-                if (fields.Length >= 2)
+                // A record with five or more fields is read as id, document id, display id, an
+                // unused field, then publish date at index 4. A non-numeric id throws in
+                // Convert.ToInt64.
+                if (fields.Length >= 5)
                 {
                     long headnoteId = Convert.ToInt64(fields[0]);
                     long lfDocId = Convert.ToInt64(fields[1]);
@@ -270,7 +274,7 @@ namespace ValmeRia
                 }
                 else
                 {
-                    // A record with fewer than two fields becomes a placeholder row. With zero
+                    // A record with fewer than five fields becomes a placeholder row. With zero
                     // fields, fields[0] would throw.
                     m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
                     m_Matches = 1;

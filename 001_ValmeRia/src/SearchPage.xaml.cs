@@ -61,7 +61,6 @@ namespace ValmeRia
             m_HMSysService = headnoteService;
             this.SelectedCourt = courtName;
 
-            SelectedCourt = "";
             if (SelectedCourt == "Supreme Court")
                 txtCourt.Text = "Supreme";
             else
@@ -285,7 +284,7 @@ namespace ValmeRia
             for (int i = 0; i < words.Length; i++)
             {
                 // Standalone AND/OR words are skipped. The joiner is chosen by position, so if the
-                // last word is skipped the result ends with a trailing " AND ".
+                // last word is skipped the trailing " AND " is cut off below.
                 if ((words[i].Trim() != "") && (words[i].Trim() != "AND") && (words[i].Trim() != "OR"))
                 {
                     // Each word becomes "(word):Field", e.g. "land lease" with IMP gives
@@ -297,7 +296,7 @@ namespace ValmeRia
                 }
             }
 
-            return resultStr;
+            return resultStr.EndsWith(" AND ") ? resultStr.Substring(0, resultStr.Length - 4) : resultStr;
         }
 
         public async System.Threading.Tasks.Task SearchApi(string verb)

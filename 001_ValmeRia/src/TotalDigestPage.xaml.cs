@@ -254,11 +254,10 @@ namespace ValmeRia
             {
                 string[] splitRows = splitHits[m].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
 
-                // A record with two or more fields is a headline: field 0 is the headline id,
-                // field 1 the document id, field 2 the text and field 4 the publish date. A record
-                // with fewer than five fields throws at index 4, and non-numeric ids make
-                // Convert.ToInt64 throw.
-                if (splitRows.Length >= 2) //skipping pagenumber
+                // A record with five or more fields is a headline: field 0 is the headline id,
+                // field 1 the document id, field 2 the text and field 4 the publish date.
+                // Non-numeric ids make Convert.ToInt64 throw.
+                if (splitRows.Length >= 5) //skipping pagenumber
                 {
                     long headlineId = Convert.ToInt64(splitRows[0]);
                     long lfDocId = Convert.ToInt64(splitRows[1]);

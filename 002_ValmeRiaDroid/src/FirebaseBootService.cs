@@ -98,7 +98,7 @@ namespace ValmeRia.Droid
             lock (LOCK)
             {
                 // Created once and reused; every Acquire below must be matched by the Release in
-                // OnHandleIntent.
+                // OnHandleIntent, or by the one below when the service can't be started.
                 if (sWakeLock == null)
                 {
                     var pm = PowerManager.FromContext(context);
@@ -107,12 +107,21 @@ namespace ValmeRia.Droid
             }
 
             // Acquired before StartService so the device stays awake until the service handles the
-            // intent.
+            // intent; released here if the service can't be started.
             sWakeLock.Acquire();
 
             // Send the original intent.
             intent.SetClass(context, typeof(FirebaseIntentService));
-            context.StartService(intent);
+            try
+            {
+                context.StartService(intent);
+            }
+            catch (Exception)
+            {
+                lock (LOCK)
+                    sWakeLock.Release();
+                throw;
+            }
         }
 
         protected override void OnHandleIntent(Intent intent)

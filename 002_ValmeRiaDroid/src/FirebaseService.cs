@@ -112,8 +112,9 @@ namespace ValmeRia.Droid
             // stacking another copy.
             intent.AddFlags(ActivityFlags.ClearTop);
             intent.PutExtra("message", body);
-            // Request code 0 with OneShot: the pending intent can fire once.
-            PendingIntent pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot);
+            // Request code 0 with OneShot: the pending intent can fire once. UpdateCurrent gives it
+            // this message's extras in place of an earlier one's.
+            PendingIntent pendingIntent = PendingIntent.GetActivity(this, 0, intent, PendingIntentFlags.OneShot | PendingIntentFlags.UpdateCurrent);
 
             NotificationCompat.BigTextStyle bigTextStyle = new NotificationCompat.BigTextStyle();
             bigTextStyle.BigText(body);

@@ -42,8 +42,8 @@ namespace ValmeRia.Droid
                     if (whatsAppIndex >= 0)
                     {
                         intent.SetType("text/plain");
-                        intent.PutExtra("EXTRA_TEXT", AppConstants.AppDisplayName);
-                        intent.SetAction("ACTION_SEND");
+                        intent.PutExtra(Intent.ExtraText, AppConstants.AppDisplayName);
+                        intent.SetAction(Intent.ActionSend);
                         intent.SetData(Android.Net.Uri.Parse(_textmsg));
                     }
                     // NewTask is required when starting an activity from a non-activity context.
@@ -77,7 +77,7 @@ namespace ValmeRia.Droid
             Intent intent = new Intent(Intent.ActionView);
             intent.SetDataAndType(Android.Net.Uri.FromFile(Android.OS.Environment.DataDirectory.ParentFile), "application/pdf");
             intent.AddFlags(ActivityFlags.NewTask);
-            intent.SetType("*/*");
+            intent.SetDataAndType(intent.Data, "*/*");
             String[] mimetypes = { "application/pdf" };
             intent.PutExtra(Intent.ExtraMimeTypes, mimetypes);
             Android.App.Application.Context.StartActivity(intent);

@@ -2,6 +2,7 @@
 // attributes of the manifest, as the app calls them.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
@@ -156,18 +157,35 @@ namespace Android.App
     [Flags]
     public enum PendingIntentFlags
     {
-        OneShot = 1073741824
+        OneShot = 1073741824,
+        UpdateCurrent = 134217728
     }
 
     public class PendingIntent
     {
+        // As on Android, the system holds one pending intent per request code and intent (extras
+        // aside) until a one-shot one is sent; asking again hands it back, with the new extras
+        // only under UpdateCurrent.
+        static readonly List<PendingIntent> held = new();
         Context context;
         Intent intent;
         PendingIntentFlags flags;
+        int requestCode, generation;
         bool sent;
 
-        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) =>
-            new() { context = context, intent = intent, flags = flags };
+        public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
+        {
+            lock (held)
+            {
+                held.RemoveAll(p => p.generation != Looper.Generation);
+                var found = held.FirstOrDefault(p => p.requestCode == requestCode && p.intent.FilterEquals(intent));
+                if (found == null)
+                    held.Add(found = new() { context = context, intent = intent, flags = flags, requestCode = requestCode, generation = Looper.Generation });
+                else if (flags.HasFlag(PendingIntentFlags.UpdateCurrent))
+                    found.intent = intent;
+                return found;
+            }
+        }
 
         // A one-shot pending intent fires once.
         internal void Send()
@@ -175,6 +193,9 @@ namespace Android.App
             if (sent && flags.HasFlag(PendingIntentFlags.OneShot))
                 return;
             sent = true;
+            if (flags.HasFlag(PendingIntentFlags.OneShot))
+                lock (held)
+                    held.Remove(this);
             context.StartActivity(intent);
         }
     }

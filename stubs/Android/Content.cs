@@ -41,8 +41,10 @@ namespace Android.Content
     public class Intent
     {
         public const string ActionMain = "android.intent.action.MAIN";
+        public const string ActionSend = "android.intent.action.SEND";
         public const string ActionView = "android.intent.action.VIEW";
         public const string ExtraMimeTypes = "android.intent.extra.MIME_TYPES";
+        public const string ExtraText = "android.intent.extra.TEXT";
 
         readonly Dictionary<string, object> extras = new();
 
@@ -113,6 +115,10 @@ namespace Android.Content
         }
 
         public string GetStringExtra(string name) => extras.GetValueOrDefault(name) as string;
+
+        // The same intent as far as resolving goes: extras aside.
+        internal bool FilterEquals(Intent other) =>
+            Action == other.Action && Data?.ToString() == other.Data?.ToString() && Type == other.Type && Component == other.Component;
 
         public override string ToString() =>
             Action + (Data == null ? "" : " data=" + Data) + (Type == null ? "" : " type=" + Type)

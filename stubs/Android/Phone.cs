@@ -188,7 +188,7 @@ namespace Android.App
             {
                 if (activity?.GetType() == intent.Component)
                 {
-                    Print("app: " + intent.Component.Name + " brought forward");
+                    Print("app: " + intent.Component.Name + " brought forward" + (intent.Extras == null ? "" : " with " + intent.ToString().Trim()));
                     Looper.Post(() => activity.NewIntent(intent));
                 }
                 else

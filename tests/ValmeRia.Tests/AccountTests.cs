@@ -63,7 +63,7 @@ namespace ValmeRia.Tests
                 ("megadigest", "android.intent.action.VIEW data=market://details?id=com.example.megadigest"),
                 ("Call Service Provider", "android.intent.action.DIAL data=tel:+915550100100"),
                 ("Call Helpline", "android.intent.action.DIAL data=tel:+915550100100"),
-                ("View Downloaded PDF Files", "android.intent.action.VIEW type=*/* android.intent.extra.MIME_TYPES=application/pdf"),
+                ("View Downloaded PDF Files", "android.intent.action.VIEW data=" + new System.Uri(s.Home).AbsoluteUri + " type=*/* android.intent.extra.MIME_TYPES=application/pdf"),
                 ("whatsapp.png", "android.intent.action.VIEW data=https://wa.me/message/PLACEHOLDER") })
             {
                 var before = Phone.Intents.Count;

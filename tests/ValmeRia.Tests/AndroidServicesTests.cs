@@ -65,7 +65,7 @@ namespace ValmeRia.Tests
             Assert.Equal(new[]
             {
                 "android.intent.action.VIEW data=market://details?id=com.example.megadigest",
-                "android.intent.action.VIEW type=*/* android.intent.extra.MIME_TYPES=application/pdf",
+                "android.intent.action.VIEW data=" + new System.Uri(s.Home).AbsoluteUri + " type=*/* android.intent.extra.MIME_TYPES=application/pdf",
                 "android.intent.action.VIEW data=market://details?id=com.lawheadlines.app",
             }, Phone.Intents.Select(i => i.ToString()));
         }

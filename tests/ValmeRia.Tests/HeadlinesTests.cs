@@ -220,9 +220,11 @@ namespace ValmeRia.Tests
             Assert.True(s.WaitFor(() => Phone.Notifications.Count == 1 && Rows(21)));
             Assert.Equal("Breaking | High Court opens a new wing", Phone.Notifications[0].Title + " | " + Phone.Notifications[0].Text);
             Assert.EndsWith(" | High Court opens a new wing | [share.png] | [Share] | [heart.png] | [Favorite] | [doc.png] | [Full Text]", Row(s, 1));
-            s.Do("notification 1");
-            Assert.True(s.WaitFor(() => Phone.Lines.Contains("app: MainActivity brought forward")));
-            Assert.True(s.WaitFor(() => s.Page is Headlines && Rows(21)));
+            s.Do("push message=\"Bar council elections called\" id=9002 lfdocid=0 share=true fav=false fulltext=false backcolor=#FFFFFF title=News");
+            Assert.True(s.WaitFor(() => Phone.Notifications.Count == 2 && Rows(22)));
+            s.Do("notification 2");
+            Assert.True(s.WaitFor(() => Phone.Lines.Contains("app: MainActivity brought forward with message=Bar council elections called")));
+            Assert.True(s.WaitFor(() => s.Page is Headlines && Rows(22)));
         }
 
         [Fact]

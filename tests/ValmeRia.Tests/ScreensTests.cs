@@ -51,7 +51,7 @@ namespace ValmeRia.Tests
             Assert.Contains("loaded: Ramesh Kumar v. State of Haryana", s.Screen);
             Toast(s, "Zero print credits available.", "tap Print Pdf");
             s.Do("tap View Downloaded PDF Files");
-            Assert.Equal("android.intent.action.VIEW type=*/* android.intent.extra.MIME_TYPES=application/pdf", Phone.Intents.Last().ToString());
+            Assert.Equal("android.intent.action.VIEW data=" + new System.Uri(s.Home).AbsoluteUri + " type=*/* android.intent.extra.MIME_TYPES=application/pdf", Phone.Intents.Last().ToString());
             s.Do("tap homeicon.png");
             WaitPage<HomePage>(s);
             Assert.DoesNotContain(s.Page.Navigation.NavigationStack, p => p is JudgmentPage);
@@ -155,6 +155,15 @@ namespace ValmeRia.Tests
             Assert.Equal("JalvaNo Headlines \r\nJalvaNo Doc Id 1010\r\n", LastShare);
             s.Do("tap 2 Reprint");
             WaitPage<PackagePage>(s);
+
+            // Without the server: the alert, then no spinner left running.
+            var server = System.Environment.GetEnvironmentVariable("VALMERIA_API_URL");
+            System.Environment.SetEnvironmentVariable("VALMERIA_API_URL", AppSession.NoServer);
+            s.Do("back", "back", "tap Reprints");
+            Assert.True(s.WaitFor(() => Phone.Alert != null), s.Screen);
+            System.Environment.SetEnvironmentVariable("VALMERIA_API_URL", server);
+            s.Do("tap OK");
+            Assert.Null(s.Shown("activityInd"));
         }
 
         [Fact]

@@ -119,6 +119,20 @@ namespace ValmeRia.Tests
             Assert.True(s.WaitFor(() => s.Rows[0].Contains("# 1007 ")));
             Assert.Contains("sorted by Relevancy", s.Screen);
 
+            // A sort without the server keeps the list and its sort, and no spinner runs on.
+            var server = System.Environment.GetEnvironmentVariable("VALMERIA_API_URL");
+            System.Environment.SetEnvironmentVariable("VALMERIA_API_URL", AppSession.NoServer);
+            s.Do("tap Sort By Date");
+            Assert.True(s.WaitFor(() => Phone.Alert != null));
+            System.Environment.SetEnvironmentVariable("VALMERIA_API_URL", server);
+            s.Do("tap OK");
+            Assert.Equal(10, s.Rows.Count);
+            Assert.Contains("sorted by Relevancy", s.Screen);
+            Assert.Null(s.Shown("activityInd"));
+            s.Do("scroll");
+            Assert.True(s.WaitFor(() => Screen.Rows().Count == 18));
+            Assert.EndsWith("# 1023 | Page 18", s.Rows.Last());
+
             s.Do("tap 2 Share");
             var share = Phone.Intents.Last();
             Assert.Equal("android.intent.action.SEND", share.Action);

@@ -43,7 +43,7 @@ namespace ValmeRia.Services
         }
 
         /// <summary>
-        /// Returns the body as bytes, or null on any exception, so callers can't tell a network
+        /// Returns the body as bytes, or null on an error status or any exception, so callers can't tell a network
         /// failure from another error.
         /// </summary>
         public async Task<byte[]> GetApiResultByteArray(ApiServiceName apiService, string verb)
@@ -74,9 +74,10 @@ namespace ValmeRia.Services
 
             try
             {
-                // The status code is not checked, so an error page's body is returned like any
-                // other.
+                // An error status returns null, like a failed request.
                 HttpResponseMessage response = await hmHttpClient.GetAsync(apiUrl, HttpCompletionOption.ResponseContentRead);
+                if (!response.IsSuccessStatusCode)
+                    return null;
                 return response.Content == null ? null : await response.Content.ReadAsByteArrayAsync();
             }
             catch (HttpRequestException)
@@ -90,8 +91,8 @@ namespace ValmeRia.Services
         }
 
         /// <summary>
-        /// Returns the body as text, or "ERRORNET" for an HttpRequestException and "ERROR" for any
-        /// other exception, so a caller must compare against these values.
+        /// Returns the body as text, or "ERRORNET" for an HttpRequestException and "ERROR" for an
+        /// error status or any other exception, so a caller must compare against these values.
         /// </summary>
         public async Task<string> GetApiResult(ApiServiceName apiService, string verb)
         {
@@ -120,6 +121,9 @@ namespace ValmeRia.Services
             try
             {
                 HttpResponseMessage response = await hmHttpClient.GetAsync(apiUrl, HttpCompletionOption.ResponseContentRead);
+                // An error status is reported as "ERROR".
+                if (!response.IsSuccessStatusCode)
+                    return "ERROR";
                 // With a null Content, ToString throws, and the outer catch turns that into
                 // "ERROR".
                 return (response.Content == null ? null : await response.Content.ReadAsStringAsync()).ToString();
