@@ -29,9 +29,9 @@ namespace ValmeRia.Tests
             s.Do("wait 3");
             Assert.True(s.WaitFor(() => Screen.Rows().Count == 20));
             s.Do("scroll");
-            Assert.Equal(40, Screen.Rows().Count);
+            Assert.True(s.WaitFor(() => Screen.Rows().Count == 40));
             s.Do("scroll");
-            Assert.Equal(45, Screen.Rows().Count);
+            Assert.True(s.WaitFor(() => Screen.Rows().Count == 45));
             s.Do("scroll");
             Assert.Equal(45, Screen.Rows().Count);
         }
