@@ -58,6 +58,23 @@ namespace ValmeRia.Tests
             return this;
         }
 
+        /// <summary>Runs the lines with no server answering and waits for the alert they raise; the
+        /// server answers again afterwards. False if no alert showed.</summary>
+        public bool WithoutServer(params string[] lines)
+        {
+            var server = Environment.GetEnvironmentVariable("VALMERIA_API_URL");
+            Environment.SetEnvironmentVariable("VALMERIA_API_URL", NoServer);
+            try
+            {
+                Do(lines);
+                return WaitFor(() => Phone.Alert != null);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("VALMERIA_API_URL", server);
+            }
+        }
+
         /// <summary>Waits until the app is idle and condition (run on the main thread) holds.</summary>
         public bool WaitFor(Func<bool> condition, double seconds = 10) => Phone.WaitUntil(condition, seconds);
 

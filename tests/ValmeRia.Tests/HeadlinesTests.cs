@@ -104,22 +104,12 @@ namespace ValmeRia.Tests
             Assert.True(s.WaitFor(() => Rows(8)));
             s.Do("tap Supreme Court");
             Assert.True(s.WaitFor(() => Rows(20)));
-            var server = Environment.GetEnvironmentVariable("VALMERIA_API_URL");
-            try
+            foreach (var command in new[] { "scroll", "tap All Courts" })
             {
-                Environment.SetEnvironmentVariable("VALMERIA_API_URL", AppSession.NoServer);
-                foreach (var command in new[] { "scroll", "tap All Courts" })
-                {
-                    s.Do(command);
-                    Assert.True(s.WaitFor(() => Phone.Alert != null), command);
-                    Assert.Equal("Headlines | No Internet", Phone.Alert.Title + " | " + Phone.Alert.Message);
-                    s.Do("tap OK");
-                    Assert.True(s.WaitFor(() => Phone.Alert == null && Rows(20)), command);
-                }
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("VALMERIA_API_URL", server);
+                Assert.True(s.WithoutServer(command), command);
+                Assert.Equal("Headlines | No Internet", Phone.Alert.Title + " | " + Phone.Alert.Message);
+                s.Do("tap OK");
+                Assert.True(s.WaitFor(() => Phone.Alert == null && Rows(20)), command);
             }
         }
 

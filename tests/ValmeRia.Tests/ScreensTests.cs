@@ -157,11 +157,7 @@ namespace ValmeRia.Tests
             WaitPage<PackagePage>(s);
 
             // Without the server: the alert, then no spinner left running.
-            var server = System.Environment.GetEnvironmentVariable("VALMERIA_API_URL");
-            System.Environment.SetEnvironmentVariable("VALMERIA_API_URL", AppSession.NoServer);
-            s.Do("back", "back", "tap Reprints");
-            Assert.True(s.WaitFor(() => Phone.Alert != null), s.Screen);
-            System.Environment.SetEnvironmentVariable("VALMERIA_API_URL", server);
+            Assert.True(s.WithoutServer("back", "back", "tap Reprints"), s.Screen);
             s.Do("tap OK");
             Assert.Null(s.Shown("activityInd"));
         }

@@ -120,11 +120,7 @@ namespace ValmeRia.Tests
             Assert.Contains("sorted by Relevancy", s.Screen);
 
             // A sort without the server keeps the list and its sort, and no spinner runs on.
-            var server = System.Environment.GetEnvironmentVariable("VALMERIA_API_URL");
-            System.Environment.SetEnvironmentVariable("VALMERIA_API_URL", AppSession.NoServer);
-            s.Do("tap Sort By Date");
-            Assert.True(s.WaitFor(() => Phone.Alert != null));
-            System.Environment.SetEnvironmentVariable("VALMERIA_API_URL", server);
+            Assert.True(s.WithoutServer("tap Sort By Date"));
             s.Do("tap OK");
             Assert.Equal(10, s.Rows.Count);
             Assert.Contains("sorted by Relevancy", s.Screen);
