@@ -141,7 +141,7 @@ namespace ValmeRia
                 // Index 0 puts the newest notification at the top. The date is the device's local
                 // arrival time, as day-month-year.
                 headlinesMainPage.HeadlinesItems.Insert(0,
-                    new Headnote { HeadnoteText = message, HeadlineId = loc_headlineid, LFDocId = loc_lfdocid, LFDocInfo = loc_docInfo, ShareVisible = shareVisible, FavoriteVisible = favVisible, FullTextVisible = fullTextVisible, BackgroundColor = (Color)ColorConverters.FromHex("#F6F1EB"), PublishDate = System.DateTime.Now.ToString("dd-MM-yyyy"), FullTextLabel = loc_label });
+                    new Headnote { HeadnoteText = message, HeadlineId = loc_headlineid, LFDocId = loc_lfdocid, LFDocInfo = loc_docInfo, ShareVisible = shareVisible, FavoriteVisible = favVisible, FullTextVisible = fullTextVisible, BackgroundColor = ColorConverters.FromHex("#F6F1EB"), PublishDate = System.DateTime.Now.ToString("dd-MM-yyyy"), FullTextLabel = loc_label });
             });
 
         }

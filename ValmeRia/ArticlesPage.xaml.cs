@@ -152,7 +152,7 @@ namespace ValmeRia
                 HeadnoteText = "Please visit newsdesk.example for more articles",
                 HeadlineId = 0,
                 LFDocId = 0,
-                BackgroundColor = (Color)ColorConverters.FromHex("#00ffbf"),
+                BackgroundColor = ColorConverters.FromHex("#00ffbf"),
                 ShareVisible = false,
                 FavoriteVisible = false,
                 FullTextVisible = true,
@@ -173,8 +173,7 @@ namespace ValmeRia
 
         public async void LoadHeadlines()
         {
-            string hitResult = await m_HMSysService.ApiFetchArticlesPage(1);
-            m_HitContent = hitResult;
+            m_HitContent = await m_HMSysService.ApiFetchArticlesPage(1);
             FillPageBuckets(m_HitContent);
         }
 
@@ -242,18 +241,18 @@ namespace ValmeRia
                     // striped grey below; any other value is kept as sent.
                     if (col == "" || col.ToUpper() =="#FFFFFF")
                     {
-                        bgcol = (Color)ColorConverters.FromHex("#FFFFFF");
+                        bgcol = ColorConverters.FromHex("#FFFFFF");
                         bgnodefault = false;
                     }
                     else
                     {
-                        bgcol = (Color)ColorConverters.FromHex(col);
+                        bgcol = ColorConverters.FromHex(col);
                         bgnodefault = true;
                     }
                     // Get colored bg line one count and no predefined bg color
                     if (i % 2 !=0 && bgnodefault==false)
                     {
-                        bgcol = (Color)ColorConverters.FromHex("#D3D3D3");
+                        bgcol = ColorConverters.FromHex("#D3D3D3");
                     }
                     string publishDate = hitSegments[4].Trim();
                     bool sharevis = true;

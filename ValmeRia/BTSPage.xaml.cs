@@ -243,7 +243,7 @@ namespace ValmeRia
                 {
                     long docId = Convert.ToInt64(resultCategories[0]);
                     var docURL = resultCategories[1].Trim();
-                    Color bgColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                    Color bgColor = ColorConverters.FromHex("#FFFFFF");
                     bool shareVis = true;
                     bool favVis = false;
                     bool fulltextVis = true;
@@ -252,11 +252,11 @@ namespace ValmeRia
                     // alternating stripes; the white set above is always overwritten.
                     if (i % 2 != 0)
                     {
-                        bgColor = (Color)ColorConverters.FromHex("#DDE8F9");
+                        bgColor = ColorConverters.FromHex("#DDE8F9");
                     }
                     else
                     {
-                        bgColor = (Color)ColorConverters.FromHex("#F3F7FD");
+                        bgColor = ColorConverters.FromHex("#F3F7FD");
                     }
                     this.m_HeadNotes.Add(new Headnote
                     {

@@ -148,7 +148,7 @@ namespace ValmeRia
             HeadlinesItems.AddRange(result);
             // The banner is inserted only after the first page arrives. It has id 0, hides Share
             // and links to the site instead of an act.
-            HeadlinesItems.Insert(0, new Headnote { HeadnoteText = "Visit StatuteShelf.example for over 16000+ Central and State Bare Acts - Regularly amended", HeadlineId = 0, LFDocId = 0, BackgroundColor = (Color)ColorConverters.FromHex("#00ffbf"), ShareVisible = false, FavoriteVisible = false, FullTextVisible = true, ShowInList = true, DocURL = "http://www.statuteshelf.example/" });
+            HeadlinesItems.Insert(0, new Headnote { HeadnoteText = "Visit StatuteShelf.example for over 16000+ Central and State Bare Acts - Regularly amended", HeadlineId = 0, LFDocId = 0, BackgroundColor = ColorConverters.FromHex("#00ffbf"), ShareVisible = false, FavoriteVisible = false, FullTextVisible = true, ShowInList = true, DocURL = "http://www.statuteshelf.example/" });
 
             // The list is bound only after the first page and the banner are in the collection.
             lstHeadlines.BindingContext = this;
@@ -220,17 +220,17 @@ namespace ValmeRia
                     // Convert.ToInt64 throws FormatException if the id field is not numeric.
                     long _headlineId = Convert.ToInt64(words[0]);
                     var _docUrl = words[1].Trim();
-                    Color _backgroundColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                    Color _backgroundColor = ColorConverters.FromHex("#FFFFFF");
                     bool _shareVisible = true, _favoriteVisible = false, _fullTextVisible = true, _showInList = true;
                     // Rows alternate between two shades by their position within this batch, not
                     // within the whole list.
                     if (i % 2 != 0)
                     {
-                        _backgroundColor = (Color)ColorConverters.FromHex("#DDE8F9");
+                        _backgroundColor = ColorConverters.FromHex("#DDE8F9");
                     }
                     else
                     {
-                        _backgroundColor = (Color)ColorConverters.FromHex("#F3F7FD");
+                        _backgroundColor = ColorConverters.FromHex("#F3F7FD");
                     }
                     
                     m_HeadNotes.Add(new Headnote { HeadnoteText = words[2], HeadlineId = _headlineId, LFDocId = 0, BackgroundColor = _backgroundColor, ShareVisible = _shareVisible, FavoriteVisible = _favoriteVisible, FullTextVisible = _fullTextVisible, ShowInList = _showInList, DocURL = _docUrl });

@@ -240,7 +240,7 @@ namespace ValmeRia
                     lfDocId = Convert.ToInt32(fields[1]);
                     favoriteId = Convert.ToInt32(fields[4]);
                     string sdate = fields[5].Trim();
-                    Color backClr = (Color)ColorConverters.FromHex("#FFFFFF");
+                    Color backClr = ColorConverters.FromHex("#FFFFFF");
                     bool showShare = true;
                     bool showFavorite = true;
                     bool showFullText = true;
@@ -249,11 +249,11 @@ namespace ValmeRia
                     // and so on, counted within this batch only.
                     if (i % 2 != 0)
                     {
-                        backClr = (Color)ColorConverters.FromHex("#DDE8F9");
+                        backClr = ColorConverters.FromHex("#DDE8F9");
                     }
                     else
                     {
-                        backClr = (Color)ColorConverters.FromHex("#F3F7FD");
+                        backClr = ColorConverters.FromHex("#F3F7FD");
                     }
                     Headnote hn = new Headnote()
                     {

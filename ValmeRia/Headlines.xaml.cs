@@ -393,7 +393,7 @@ namespace ValmeRia
                     headlineId = Convert.ToInt64(dataIdentifier[0]);
                     lfDocId = Convert.ToInt64(dataIdentifier[1]);
 
-                    Color bkg = (Color)ColorConverters.FromHex(dataRow[3].Trim());
+                    Color bkg = ColorConverters.FromHex(dataRow[3].Trim());
                     Boolean shareVisible = Convert.ToBoolean(dataRow[4].Trim());
                     Boolean favoriteVisible = Convert.ToBoolean(dataRow[5].Trim());
                     Boolean fullTextVisible = Convert.ToBoolean(dataRow[6].Trim());
@@ -423,9 +423,9 @@ namespace ValmeRia
                     if (dataRow[3].Trim() == "#FFFFFF")
                     {
                         if ((i % 2) != 0)
-                            bkg = (Color)ColorConverters.FromHex("#DDE8F9");
+                            bkg = ColorConverters.FromHex("#DDE8F9");
                         else
-                            bkg = (Color)ColorConverters.FromHex("#F3F7FD");
+                            bkg = ColorConverters.FromHex("#F3F7FD");
                     }
 
                     m_HeadNotes.Add(

@@ -400,9 +400,8 @@ namespace ValmeRia
                 }
                 else
                 {
-                    string pageNo = await DisplayPromptAsync("Goto Page", "Enter page number between 1 and " + m_Matches.ToString(), "OK", "Cancel",
+                    gotoString = await DisplayPromptAsync("Goto Page", "Enter page number between 1 and " + m_Matches.ToString(), "OK", "Cancel",
               null, -1, Keyboard.Numeric, "");
-                    gotoString = pageNo;
                 }               
             }
             if(!string.IsNullOrEmpty(gotoString))

@@ -253,7 +253,7 @@ namespace ValmeRia
                     // This throws if the third colon-separated part is not a number.
                     long lfDocId = System.Convert.ToInt64(sections2[2]);
 
-                    Color bgcolor = (Color)ColorConverters.FromHex("#FFFFFF");
+                    Color bgcolor = ColorConverters.FromHex("#FFFFFF");
                     bool shareButtonVisibility = true;
                     bool favoriteButtonVisibility = false;
                     bool fullTextButtonVisibility = true;

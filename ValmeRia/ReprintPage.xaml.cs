@@ -244,18 +244,18 @@ namespace ValmeRia
                 {
                     long headnoteId = Convert.ToInt64(fields[0]);
                     long lfDocId = Convert.ToInt64(fields[1]);
-                    Color bgColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                    Color bgColor = ColorConverters.FromHex("#FFFFFF");
                     string pubDate = fields[4].Trim();
                     bool shareVis = true;
                     // Rows alternate between two blue shades by their position within the current
                     // batch, not within the whole list. The white set above is always overwritten.
                     if (i % 2 != 0)
                     {
-                        bgColor = (Color)ColorConverters.FromHex("#DDE8F9");
+                        bgColor = ColorConverters.FromHex("#DDE8F9");
                     }
                     else
                     {
-                        bgColor = (Color)ColorConverters.FromHex("#F3F7FD");
+                        bgColor = ColorConverters.FromHex("#F3F7FD");
                     }
                     bool favVis = false;
                     bool fullTextVis = true;
@@ -297,7 +297,7 @@ namespace ValmeRia
 
             // Only the first row with a matching HeadlineId is used. With no match, empty text and
             // an empty URL are shared.
-            foreach (Headnote h in ((IEnumerable<Headnote>)HeadlinesItems).Where(h => h.HeadlineId.ToString() == id))
+            foreach (Headnote h in HeadlinesItems.Where(h => h.HeadlineId.ToString() == id))
             {
                 shareHeadnote = h.HeadnoteText;
                 DocURL = h.DocURL;

@@ -57,8 +57,7 @@ namespace ValmeRia
         {
             InitializeComponent();
             m_HMLawService = (JalvaNoService)jalvaNo;
-            var headnoteService = new MDSystemService(m_HMLawService);
-            m_HMSysService = headnoteService;
+            m_HMSysService = new MDSystemService(m_HMLawService);
             this.SelectedCourt = courtName;
 
             if (SelectedCourt == "Supreme Court")

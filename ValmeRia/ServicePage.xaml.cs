@@ -27,9 +27,8 @@ namespace ValmeRia
             // fields are hidden. Only the dealer name, photo and call button remain.
             if (m_HMSysService.ServiceProviderExists() == true)
             {
-                String str = m_HMSysService.GetServiceProvider();
-                m_ServiceProvider = str;
-                txtLocalService.Text = str.Trim();
+                m_ServiceProvider = m_HMSysService.GetServiceProvider();
+                txtLocalService.Text = m_ServiceProvider.Trim();
                 txtLocalService.IsEnabled = false;
                 btnSave.IsVisible = false;
                 stackUserMobile.IsVisible = false;
@@ -83,9 +82,7 @@ namespace ValmeRia
         /// </summary>
         public async void GetServiceProviderName()
         {
-            String str = "";
-            str = await m_HMSysService.ApiGetServiceProviderName(m_ServiceProvider);
-            lblDealerName.Text = str;
+            lblDealerName.Text = await m_HMSysService.ApiGetServiceProviderName(m_ServiceProvider);
         }
 
         async void btnSave_Clicked(object sender, EventArgs e)

@@ -261,7 +261,7 @@ namespace ValmeRia
                 {
                     long headlineId = Convert.ToInt64(splitRows[0]);
                     long lfDocId = Convert.ToInt64(splitRows[1]);
-                    Color bkgrdColor = (Color)ColorConverters.FromHex("#FFFFFF");
+                    Color bkgrdColor = ColorConverters.FromHex("#FFFFFF");
 
                     string wPublishDate = splitRows[4].Trim();
                     bool wShareVisible = true;
@@ -273,9 +273,9 @@ namespace ValmeRia
                     // Rows alternate between two tints by their position inside this chunk, so the
                     // pattern restarts with each page.
                     if (m % 2 != 0) //even
-                        bkgrdColor = (Color)ColorConverters.FromHex("#DDE8F9");
+                        bkgrdColor = ColorConverters.FromHex("#DDE8F9");
                     else
-                        bkgrdColor = (Color)ColorConverters.FromHex("#F3F7FD");
+                        bkgrdColor = ColorConverters.FromHex("#F3F7FD");
 
                     m_HeadNotes.Add(new Headnote
                     {

@@ -24,10 +24,7 @@ namespace ValmeRia.Droid
         /// </summary>
         public string GetDownloadFolderPath()
         {
-            string path = "";
-            path = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).AbsolutePath;
-
-            return path;
+            return Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDownloads).AbsolutePath;
         }
 
         /// <summary>
@@ -35,10 +32,7 @@ namespace ValmeRia.Droid
         /// </summary>
         public string GetDocumentFolderPath()
         {
-            string path = "";
-            path = Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDocuments).AbsolutePath;
-
-            return path;
+            return Android.OS.Environment.GetExternalStoragePublicDirectory(Android.OS.Environment.DirectoryDocuments).AbsolutePath;
         }
     }
 

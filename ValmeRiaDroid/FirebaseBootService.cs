@@ -188,7 +188,7 @@ namespace ValmeRia.Droid
             var epoch = new DateTime(2020, 1, 1);
             // Ticks since the start of 2020 cast to int wrap around, so ids look random and
             // successive notifications rarely replace each other.
-            notifId = (int)((DateTime.Now.Ticks - epoch.Ticks));
+            notifId = (int)(DateTime.Now.Ticks - epoch.Ticks);
             notificationManager.Notify(notifId, notificationBuilder.Build());
         }
 

@@ -137,7 +137,7 @@ namespace ValmeRia.Droid
             NotificationManager notificationManager = NotificationManager.FromContext(this);
             var epoch = new DateTime(2020, 1, 1);
             // Same tick-based id as in FirebaseIntentService, wrapped to int.
-            notifId = (int)((DateTime.Now.Ticks - epoch.Ticks));
+            notifId = (int)(DateTime.Now.Ticks - epoch.Ticks);
             notificationManager.Notify(notifId, notificationBuilder.Build());
         }
 

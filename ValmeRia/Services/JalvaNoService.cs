@@ -37,8 +37,7 @@ namespace ValmeRia.Services
             hmHttpClient = new HttpClient(handler);
             hmHttpClient.DefaultRequestHeaders.Add("User-Agent", "Xamarin-MD");
             // 180 seconds, so a request can run for three minutes before it is cancelled.
-            TimeSpan tt = new TimeSpan(0, 0, 0, 180, 0);
-            hmHttpClient.Timeout = tt;
+            hmHttpClient.Timeout = new TimeSpan(0, 0, 0, 180, 0);
 
         }
 
