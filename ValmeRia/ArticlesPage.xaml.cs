@@ -183,24 +183,24 @@ namespace ValmeRia
             string hitStartTag = "-END_OF_RECORD-\r\n";
             string hitSegmentTag = "-END_FIELD-";
             string hitGetTag = ":";
-            int gaveLf = 0;
-            int gaveAge = 0;
+            int starRating = 0;
+            int lfDocId = 0;
             // Records end with "-END_OF_RECORD-" plus CRLF and fields are split on "-END_FIELD-".
             // Empty pieces are dropped, so an empty reply gives no headnotes.
             hitStart = hitResult.Split(new[] { hitStartTag }, StringSplitOptions.RemoveEmptyEntries);
             m_HeadNotes.Clear();
             for (int i = 0; i < hitStart.Length; i++)
             {
-                gaveLf = 0; gaveAge = 0;
+                starRating = 0; lfDocId = 0;
                 hitSegments = hitStart[i].Split(new[] { hitSegmentTag }, StringSplitOptions.RemoveEmptyEntries);
                 if (hitSegments.Length == 2)
                 {
                     // In this older format field 0 is colon-separated; parts 1 and 2 are parsed as
                     // numbers, and a failed parse leaves 0.
                     string[] arrSeg = hitSegments[0].Split(new[] { hitGetTag }, StringSplitOptions.RemoveEmptyEntries);
-                    int.TryParse(arrSeg[1].Trim(), out gaveLf);
-                    int.TryParse(arrSeg[2].Trim(), out gaveAge);
-                    m_HeadNotes.Add(new Headnote(arrSeg[0], hitSegments[1], gaveAge, gaveLf));
+                    int.TryParse(arrSeg[1].Trim(), out starRating);
+                    int.TryParse(arrSeg[2].Trim(), out lfDocId);
+                    m_HeadNotes.Add(new Headnote(arrSeg[0], hitSegments[1], lfDocId, starRating));
                 }
                 else
                 {
@@ -218,7 +218,7 @@ namespace ValmeRia
             string hitStartTag = "-END_OF_RECORD-\r\n";
             string hitSegmentTag = "-END_FIELD-";
             string hitGetTag = ":";
-            long gaveLf;
+            long headlineId;
             hitStart = hitResult.Split(new[] { hitStartTag }, StringSplitOptions.RemoveEmptyEntries);
             // m_HeadNotes is cleared and refilled on each call, so the collection returned here is
             // the same instance every time; callers copy its items before the next fetch.
@@ -234,7 +234,7 @@ namespace ValmeRia
                     bool bgnodefault = false;
                     // Field 0 must be a whole number that fits in a long, or Convert throws and
                     // the whole page load fails.
-                    gaveLf = Convert.ToInt64(hitSegments[0]);
+                    headlineId = Convert.ToInt64(hitSegments[0]);
                     string hdnDocURL = hitSegments[1].Trim();
                     string col = hitSegments[3].Trim();
                     // An empty or white colour counts as "no colour", so such rows may take the
@@ -259,7 +259,7 @@ namespace ValmeRia
                     bool favvis = false;
                     bool fullvis = true;
                     bool showlist = true;
-                    m_HeadNotes.Add(new Headnote() { HeadnoteText = hitSegments[2], HeadlineId = gaveLf, LFDocId = 0, BackgroundColor = bgcol, ShareVisible = sharevis, FavoriteVisible = favvis, FullTextVisible = fullvis, ShowInList = showlist, PublishDate = publishDate, DocURL = hdnDocURL });
+                    m_HeadNotes.Add(new Headnote() { HeadnoteText = hitSegments[2], HeadlineId = headlineId, LFDocId = 0, BackgroundColor = bgcol, ShareVisible = sharevis, FavoriteVisible = favvis, FullTextVisible = fullvis, ShowInList = showlist, PublishDate = publishDate, DocURL = hdnDocURL });
                 }
                 else
                 {
@@ -322,9 +322,9 @@ namespace ValmeRia
         private async void DisplayFullText(long lfDocId)
         {
             // Builds a record query for the document id. The paging value passed is m_PageNext.
-            var szSearch = "(BS" + lfDocId.ToString() + "):Record";
-            string eurl = m_HMSysService.MakeEncryptedVerb(szSearch, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
-            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(eurl);
+            var fetchKey = "(BS" + lfDocId.ToString() + "):Record";
+            string judgmentVerb = m_HMSysService.MakeEncryptedVerb(fetchKey, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
+            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(judgmentVerb);
             ApiShowDocument();
         }
 

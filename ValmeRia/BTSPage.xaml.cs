@@ -178,38 +178,38 @@ namespace ValmeRia
 
         private async void FillPageBuckets(string hitResult)
         {
-            string[] steps = { "-END_OF_RECORD-" + "\r\n" };
-            string[] splitElem = { "-END_FIELD-" };
-            string[] splitCategories = { ":" };
+            string[] recordSeparator = { "-END_OF_RECORD-" + "\r\n" };
+            string[] fieldSeparator = { "-END_FIELD-" };
+            string[] partSeparator = { ":" };
 
-            string[] resultsParent;
+            string[] records;
 
-            int headLineIndex;
-            int matchScore;
+            int lfDocId;
+            int starRating;
 
             // Split on a null hitResult throws; the caller passes the service result unchecked.
-            resultsParent = hitResult.Split(steps, StringSplitOptions.RemoveEmptyEntries);
+            records = hitResult.Split(recordSeparator, StringSplitOptions.RemoveEmptyEntries);
 
             this.m_HeadNotes.Clear();
 
-            for (int i = 0; i < resultsParent.Length; i++)
+            for (int i = 0; i < records.Length; i++)
             {
-                matchScore = 0;
-                headLineIndex = 0;
-                string[] resultCategories = resultsParent[i].Split(splitElem, StringSplitOptions.RemoveEmptyEntries);
-                if (resultCategories.Length == 2)
+                starRating = 0;
+                lfDocId = 0;
+                string[] fields = records[i].Split(fieldSeparator, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 2)
                 {
-                    var resultCat0 = resultCategories[0].Split(splitCategories, StringSplitOptions.RemoveEmptyEntries);
+                    var parts = fields[0].Split(partSeparator, StringSplitOptions.RemoveEmptyEntries);
 
                     // Field 0 is split on ':' and must yield at least three parts, otherwise
                     // indexing past the end throws. A failed TryParse leaves 0.
-                    int.TryParse(resultCat0[1].Trim(), out matchScore);
-                    int.TryParse(resultCat0[2].Trim(), out headLineIndex);
-                    this.m_HeadNotes.Add(new Headnote(resultCat0[0], resultCategories[1], headLineIndex, matchScore));
+                    int.TryParse(parts[1].Trim(), out starRating);
+                    int.TryParse(parts[2].Trim(), out lfDocId);
+                    this.m_HeadNotes.Add(new Headnote(parts[0], fields[1], lfDocId, starRating));
                 }
                 else
                 {
-                    this.m_HeadNotes.Add(new Headnote("0", resultCategories[0], 0, 0));
+                    this.m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
                     m_Matches = 1;
                 }
 
@@ -220,29 +220,29 @@ namespace ValmeRia
 
         private async Task<ObservableCollection<Headnote>> FillPageBucketsInfinite(string hitResult)
         {
-            string[] steps = { "-END_OF_RECORD-" + "\r\n" };
-            string[] splitElem = { "-END_FIELD-" };
-            string[] splitCategories = { ":" };
+            string[] recordSeparator = { "-END_OF_RECORD-" + "\r\n" };
+            string[] fieldSeparator = { "-END_FIELD-" };
+            string[] partSeparator = { ":" };
 
-            string[] resultsParent;
+            string[] records;
 
             // Records are separated by "-END_OF_RECORD-" followed by CRLF, and fields by
             // "-END_FIELD-". Empty entries are dropped, so a trailing separator does not produce
             // an empty record.
-            resultsParent = hitResult.Split(steps, StringSplitOptions.RemoveEmptyEntries);
+            records = hitResult.Split(recordSeparator, StringSplitOptions.RemoveEmptyEntries);
 
             this.m_HeadNotes.Clear();
 
-            for (int i = 0; i < resultsParent.Length; i++)
+            for (int i = 0; i < records.Length; i++)
             {
 
-                string[] resultCategories = resultsParent[i].Split(splitElem, StringSplitOptions.RemoveEmptyEntries);
+                string[] fields = records[i].Split(fieldSeparator, StringSplitOptions.RemoveEmptyEntries);
                 // A record with at least three fields is read as document id, URL and HTML text.
                 // Convert.ToInt64 throws when the first field is not numeric.
-                if (resultCategories.Length >= 3)
+                if (fields.Length >= 3)
                 {
-                    long docId = Convert.ToInt64(resultCategories[0]);
-                    var docURL = resultCategories[1].Trim();
+                    long docId = Convert.ToInt64(fields[0]);
+                    var docURL = fields[1].Trim();
                     Color bgColor = ColorConverters.FromHex("#FFFFFF");
                     bool shareVis = true;
                     bool favVis = false;
@@ -260,7 +260,7 @@ namespace ValmeRia
                     }
                     this.m_HeadNotes.Add(new Headnote
                     {
-                        HeadnoteText = resultCategories[2],
+                        HeadnoteText = fields[2],
                         HeadlineId = docId,
                         LFDocId = 0,
                         BackgroundColor = bgColor,
@@ -276,7 +276,7 @@ namespace ValmeRia
                 {
                     // A record without field separators is shown as a single placeholder row using
                     // its raw text.
-                    this.m_HeadNotes.Add(new Headnote("0", resultCategories[0], 0, 0));
+                    this.m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
                     m_Matches = 1;
                 }
 
@@ -307,8 +307,8 @@ namespace ValmeRia
 
         private async void TapGestureRecognizerShare_Tapped(object sender, EventArgs e)
         {
-            Label frame = (Label)sender;
-            string id = frame.ClassId;
+            Label lbl = (Label)sender;
+            string id = lbl.ClassId;
 
             string hnTxt = "";
             string docURL = "";
@@ -352,8 +352,8 @@ namespace ValmeRia
 
         private void TapGestureRecognizerFullText_Tapped(object sender, EventArgs e)
         {
-            Label frame = (Label)sender;
-            string docUrl = frame.ClassId;
+            Label lbl = (Label)sender;
+            string docUrl = lbl.ClassId;
             m_DocumentUrl = docUrl;
             this.ApiShowDocument();
         }
@@ -362,9 +362,9 @@ namespace ValmeRia
         {
             // The document id is wrapped in a record query, and the URL is built from the encoded
             // verb returned by the service.
-            var query = "(BS" + lfDocId.ToString() + "):Record";
-            var urlVerb = m_HMSysService.MakeEncryptedVerb(
-                                        query,
+            var fetchKey = "(BS" + lfDocId.ToString() + "):Record";
+            var judgmentVerb = m_HMSysService.MakeEncryptedVerb(
+                                        fetchKey,
                                         this.m_PageNext,
                                         LfQueryType.Docid,
                                         0,
@@ -375,7 +375,7 @@ namespace ValmeRia
                                         , "F"
                                         , "FAPI"
                                     );
-            this.m_DocumentUrl = m_HMLawService.GetJudgmentUrl(urlVerb);
+            this.m_DocumentUrl = m_HMLawService.GetJudgmentUrl(judgmentVerb);
             this.ApiShowDocument();
 
         }

@@ -172,27 +172,27 @@ namespace ValmeRia
             // Records end with "-END_OF_RECORD-\r\n". RemoveEmptyEntries drops the empty piece
             // after the trailing separator.
             string[] lines = hitResult.Split(StringSeparators, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
-            int pageInit = 0, pageEnd = 0;
+            int starRating = 0, lfDocId = 0;
             const string breakSeparators = "-END_FIELD-";
             m_HeadNotes.Clear();
             for (int i = 0; i < lines.Length; i++)
             {
-                pageInit = 0;
-                pageEnd = 0;
-                var words = lines[i].Split(new string[] { breakSeparators }, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
-                if (words.Length == 2)
+                starRating = 0;
+                lfDocId = 0;
+                var fields = lines[i].Split(new string[] { breakSeparators }, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 2)
                 {
-                    var colons = words[0].Split(StringColon, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
+                    var parts = fields[0].Split(StringColon, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
                     // On a failed parse, TryParse leaves 0.
-                    int.TryParse(colons[1].Trim(), out pageInit);
-                    int.TryParse(colons[2].Trim(), out pageEnd);
-                    m_HeadNotes.Add(new Headnote(colons[0], words[1], pageEnd, pageInit));
+                    int.TryParse(parts[1].Trim(), out starRating);
+                    int.TryParse(parts[2].Trim(), out lfDocId);
+                    m_HeadNotes.Add(new Headnote(parts[0], fields[1], lfDocId, starRating));
                 }
                 else
                 {
                     // A record with no field separator is treated as a plain message, with id "0"
                     // and zero page values.
-                    m_HeadNotes.Add(new Headnote("0", words[0], 0, 0));
+                    m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
                     m_Matches = 1;
                 }
             }
@@ -203,7 +203,7 @@ namespace ValmeRia
         {
 
             string[] StringSeparators = new string[] { "-END_OF_RECORD-\r\n" };
-            string[] StringSeparators1 = new string[] { "-END_FIELD-" };
+            string[] fieldSeparators = new string[] { "-END_FIELD-" };
             string[] StringColon = new string[] { ":" };
             string[] lines = hitResult.Split(StringSeparators, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
             // The same collection is cleared and reused on every call, so the returned instance
@@ -212,14 +212,14 @@ namespace ValmeRia
             for (int i = 0; i < lines.Length; i++)
             {
 
-                var words = lines[i].Split(StringSeparators1, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
+                var fields = lines[i].Split(fieldSeparators, StringSplitOptions.None | StringSplitOptions.RemoveEmptyEntries);
                 // Fields are expected in the order id, document URL, headnote text, separated by
                 // "-END_FIELD-".
-                if (words.Length >= 3)
+                if (fields.Length >= 3)
                 {
                     // Convert.ToInt64 throws FormatException if the id field is not numeric.
-                    long _headlineId = Convert.ToInt64(words[0]);
-                    var _docUrl = words[1].Trim();
+                    long _headlineId = Convert.ToInt64(fields[0]);
+                    var _docUrl = fields[1].Trim();
                     Color _backgroundColor = ColorConverters.FromHex("#FFFFFF");
                     bool _shareVisible = true, _favoriteVisible = false, _fullTextVisible = true, _showInList = true;
                     // Rows alternate between two shades by their position within this batch, not
@@ -233,12 +233,12 @@ namespace ValmeRia
                         _backgroundColor = ColorConverters.FromHex("#F3F7FD");
                     }
                     
-                    m_HeadNotes.Add(new Headnote { HeadnoteText = words[2], HeadlineId = _headlineId, LFDocId = 0, BackgroundColor = _backgroundColor, ShareVisible = _shareVisible, FavoriteVisible = _favoriteVisible, FullTextVisible = _fullTextVisible, ShowInList = _showInList, DocURL = _docUrl });
+                    m_HeadNotes.Add(new Headnote { HeadnoteText = fields[2], HeadlineId = _headlineId, LFDocId = 0, BackgroundColor = _backgroundColor, ShareVisible = _shareVisible, FavoriteVisible = _favoriteVisible, FullTextVisible = _fullTextVisible, ShowInList = _showInList, DocURL = _docUrl });
                     
                 }
                 else
                 {
-                    m_HeadNotes.Add(new Headnote("0", words[0], 0, 0));
+                    m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
                     m_Matches = 1;
                 }
             }
@@ -290,7 +290,7 @@ namespace ValmeRia
         private void lstHeadlines_ItemTapped(object sender, ItemTappedEventArgs e)
         {
 
-            var headlines = ((Headnote)e.Item);
+            var headnote = (Headnote)e.Item;
         }
 
         private void TapGestureRecognizerFullText_Tapped(object sender, EventArgs e)
@@ -303,12 +303,12 @@ namespace ValmeRia
 
         async void DisplayFullText(long lfDocId)
         {
-            string _documentId;
+            string fetchKey;
             // The document id is wrapped as "(BS<id>):Record". For example, 42 becomes
             // "(BS42):Record".
-            _documentId = "(BS" + lfDocId.ToString() + "):Record";
-            var _verb = m_HMSysService.MakeEncryptedVerb(_documentId, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
-            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(_verb);
+            fetchKey = "(BS" + lfDocId.ToString() + "):Record";
+            var judgmentVerb = m_HMSysService.MakeEncryptedVerb(fetchKey, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
+            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(judgmentVerb);
             ApiShowDocument();
         }
 

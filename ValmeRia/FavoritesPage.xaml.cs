@@ -62,9 +62,9 @@ namespace ValmeRia
                     // page: 40 items gives 40 / 20 = 2, so page 3 is requested. A page with fewer
                     // than 20 items is never followed, because OnCanLoadMore then stops further
                     // loads.
-                    int pageSix = HeadlinesItems.Count / 20;
-                    pageSix++;
-                    m_HitContent = await m_HMSysService.ApiFetchFavoritesPage(pageSix, m_AuthToken, "MAINAPP");
+                    int page = HeadlinesItems.Count / 20;
+                    page++;
+                    m_HitContent = await m_HMSysService.ApiFetchFavoritesPage(page, m_AuthToken, "MAINAPP");
                     SetUIBusy(false);
                     IsFetching = false;
                     // The service signals failure with the literal strings "ERRORNET" and "ERROR"
@@ -183,8 +183,8 @@ namespace ValmeRia
             string[] sep = { "-END_OF_RECORD-\r\n" };
             string[] sep2 = { "-END_FIELD-" };
             string[] sep3 = { ":" };
-            int firstNumber = 0;
-            int secondNumber = 0;
+            int starRating = 0;
+            int lfDocId = 0;
 
             // Records end with "-END_OF_RECORD-" followed by CRLF. A record ending with a bare LF
             // will not split.
@@ -192,17 +192,17 @@ namespace ValmeRia
             m_HeadNotes.Clear();
             for (int i = 0; i < lines.Length; i++)
             {
-                firstNumber = 0;
-                secondNumber = 0;
+                starRating = 0;
+                lfDocId = 0;
                 string[] fields = lines[i].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
                 // A record with exactly two fields has a colon-separated header in its first
                 // field. It needs at least three colon parts, or indexing parts[2] throws.
                 if (fields.Length == 2)
                 {
                     string[] parts = fields[0].Split(sep3, StringSplitOptions.RemoveEmptyEntries);
-                    int.TryParse(parts[1].Trim(), out firstNumber);
-                    int.TryParse(parts[2].Trim(), out secondNumber);
-                    m_HeadNotes.Add(new Headnote(parts[0], fields[1], secondNumber, firstNumber));
+                    int.TryParse(parts[1].Trim(), out starRating);
+                    int.TryParse(parts[2].Trim(), out lfDocId);
+                    m_HeadNotes.Add(new Headnote(parts[0], fields[1], lfDocId, starRating));
                 }
                 else
                 {
@@ -236,7 +236,7 @@ namespace ValmeRia
                 string[] fields = lines[i].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
                 if (fields.Length >= 6)
                 {
-                    Int64 docId = Convert.ToInt64(fields[0]);
+                    Int64 headlineId = Convert.ToInt64(fields[0]);
                     lfDocId = Convert.ToInt32(fields[1]);
                     favoriteId = Convert.ToInt32(fields[4]);
                     string sdate = fields[5].Trim();
@@ -258,7 +258,7 @@ namespace ValmeRia
                     Headnote hn = new Headnote()
                     {
                         HeadnoteText = fields[2],
-                        HeadlineId = docId,
+                        HeadlineId = headlineId,
                         LFDocId = lfDocId,
                         BackgroundColor = backClr,
                         ShareVisible = showShare,
@@ -336,12 +336,12 @@ namespace ValmeRia
         }
         private async void DisplayFullText(long lfDocId)
         {
-            string strLFDocId = "";
-            string strVerb = "";
+            string fetchKey = "";
+            string judgmentVerb = "";
 
-            strLFDocId = "(BS" + lfDocId.ToString() + "):Record";
-            strVerb = m_HMSysService.MakeEncryptedVerb(strLFDocId, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
-            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(strVerb);
+            fetchKey = "(BS" + lfDocId.ToString() + "):Record";
+            judgmentVerb = m_HMSysService.MakeEncryptedVerb(fetchKey, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
+            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(judgmentVerb);
             SetUIBusy(true);
             // The app mode is fetched on every tap and persisted, so a server switch between free
             // and paid takes effect immediately. An app mode other than free or paid opens

@@ -321,7 +321,7 @@ namespace ValmeRia
         }
 
         /// <summary>
-        /// Older two-field format: field 0 is "text:linkType:linkId" and field 1 is the body. A
+        /// Older two-field format: field 0 is "text:starRating:lfDocId" and field 1 is the body. A
         /// non-two-field row becomes a message item and sets m_Matches.
         /// </summary>
         private async void FillPageBuckets(string hitResult)
@@ -329,29 +329,29 @@ namespace ValmeRia
             string[] sepRec = { "-END_OF_RECORD-\r\n" };
             string[] sepData = { "-END_FIELD-" };
             string[] sepTag = { ":" };
-            int linkType, linkId;
+            int starRating, lfDocId;
 
-            string[] vals = hitResult.Split(sepRec, StringSplitOptions.RemoveEmptyEntries);
+            string[] records = hitResult.Split(sepRec, StringSplitOptions.RemoveEmptyEntries);
 
             m_HeadNotes.Clear();
 
-            for (int i = 0; i < vals.Length; i++)
+            for (int i = 0; i < records.Length; i++)
             {
-                linkType = 0;
-                linkId = 0;
-                string[] vals2 = vals[i].Split(sepData, StringSplitOptions.RemoveEmptyEntries);
-                if (vals2.Length == 2)
+                starRating = 0;
+                lfDocId = 0;
+                string[] fields = records[i].Split(sepData, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 2)
                 {
 
-                    string[] vals3 = vals2[0].Split(sepTag, StringSplitOptions.RemoveEmptyEntries);
-                    int.TryParse(vals3[1].Trim(), out linkType);
-                    int.TryParse(vals3[2].Trim(), out linkId);
+                    string[] parts = fields[0].Split(sepTag, StringSplitOptions.RemoveEmptyEntries);
+                    int.TryParse(parts[1].Trim(), out starRating);
+                    int.TryParse(parts[2].Trim(), out lfDocId);
 
-                    m_HeadNotes.Add(new Headnote(vals3[0], vals2[1], linkId, linkType));
+                    m_HeadNotes.Add(new Headnote(parts[0], fields[1], lfDocId, starRating));
                 }
                 else
                 {
-                    m_HeadNotes.Add(new Headnote("0", vals2[0], 0, 0) );
+                    m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0) );
                     m_Matches = 1;
                 }
 
@@ -375,16 +375,16 @@ namespace ValmeRia
             long headlineId = 0, lfDocId = 0;
 
 
-            string[] vals = hitResult.Split(sepRec, StringSplitOptions.RemoveEmptyEntries);
+            string[] records = hitResult.Split(sepRec, StringSplitOptions.RemoveEmptyEntries);
 
             // The shared m_HeadNotes is cleared and refilled, and it is also the returned
             // collection. Callers must copy it (AddRange) before the next parse, and OnCanLoadMore
             // relies on it holding exactly the last batch.
             m_HeadNotes.Clear();
 
-            for (int i = 0; i < vals.Length; i++)
+            for (int i = 0; i < records.Length; i++)
             {
-                var dataRow = vals[i].Split(sepData, StringSplitOptions.RemoveEmptyEntries);
+                var dataRow = records[i].Split(sepData, StringSplitOptions.RemoveEmptyEntries);
                 // A full row has 10 fields; dataRow[9] is read below.
                 if (dataRow.Length >= 10)
                 {
@@ -710,11 +710,11 @@ namespace ValmeRia
             if (tokenOk == true)
             {
                 xml = await m_HMSysService.ApiSaveFavorite(headlineId, authToken, "MAINAPP");
-                long val;
-                long.TryParse(xml, out val);
+                long favoriteId;
+                long.TryParse(xml, out favoriteId);
 
                 // The confirmation toast is shown only when the server saved the favorite.
-                if (val > 0)
+                if (favoriteId > 0)
                     DependencyService.Get<IMessage>().LongAlert("Marked as favorite");
             }
             else

@@ -113,8 +113,8 @@ namespace ValmeRia
             string[] sep = { "-END_OF_RECORD-\r\n" };
             string[] sep2 = { "-END_FIELD-" };
             string[] sep3 = { ":" };
-            int lfDocId;
             int starRating;
+            int lfDocId;
             string[] hitArray = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
 
             m_HeadNotes.Clear();
@@ -122,20 +122,20 @@ namespace ValmeRia
 
             for (int i=0; i < hitArray.Length; i++)
             {
-                lfDocId = 0;
                 starRating = 0;
-                // A normal record has two fields: a "name:docId:rating" header and the headnote
+                lfDocId = 0;
+                // A normal record has two fields: a "name:rating:docId" header and the headnote
                 // HTML. docDetail[1] and [2] are indexed without a length check, so a header with
                 // fewer than three colon parts throws.
                 string[] segments = hitArray[i].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
                 if (segments.Length == 2)
                 {
                     string[] docDetail = segments[0].Split(sep3, StringSplitOptions.RemoveEmptyEntries);
-                    // TryParse leaves zero on failure, so a bad doc id or rating becomes 0. A
+                    // TryParse leaves zero on failure, so a bad rating or doc id becomes 0. A
                     // rating of 0 later shows no filled stars.
-                    Int32.TryParse(docDetail[1].Trim(), out lfDocId);
-                    Int32.TryParse(docDetail[2].Trim(), out starRating);
-                    m_HeadNotes.Add(new Headnote(docDetail[0], segments[1], starRating, lfDocId));
+                    Int32.TryParse(docDetail[1].Trim(), out starRating);
+                    Int32.TryParse(docDetail[2].Trim(), out lfDocId);
+                    m_HeadNotes.Add(new Headnote(docDetail[0], segments[1], lfDocId, starRating));
                 }
                 else
                 {
@@ -483,13 +483,13 @@ namespace ValmeRia
         {
             string token = "";
             bool isTokenValid = false;
-            string verb = "";
+            string judgmentVerb = "";
            
             // The document query uses the LF doc id of the headnote currently shown, as tracked by
             // SetHeadnoteText.
-            string query = "(BS" + this.m_HeadNotes[m_HeadNoteIndex].LFDocId.ToString() + "):Record";
-            verb = this.m_HMSysService.MakeEncryptedVerb(query, m_PageNext, LfQueryType.Docid, 0, 0, "R", "ALNEREL", 0, "F", "FAPI");
-            m_JudgmentUrl = this.m_HMLawService.GetJudgmentUrl(verb);
+            string fetchKey = "(BS" + this.m_HeadNotes[m_HeadNoteIndex].LFDocId.ToString() + "):Record";
+            judgmentVerb = this.m_HMSysService.MakeEncryptedVerb(fetchKey, m_PageNext, LfQueryType.Docid, 0, 0, "R", "ALNEREL", 0, "F", "FAPI");
+            m_JudgmentUrl = this.m_HMLawService.GetJudgmentUrl(judgmentVerb);
 
             // Without a stored token the user is sent to login with the judgment URL, so the
             // judgment can open after signing in.

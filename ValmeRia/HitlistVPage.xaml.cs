@@ -193,31 +193,31 @@ namespace ValmeRia
             string[] sep = { "-END_OF_RECORD-\r\n" };
             string[] sep2 = { "-END_FIELD-" };
             string[] sep3 = { ":" };
-            int rtgPos, ypos;
+            int starRating, lfDocId;
 
             // Each record has two fields here. The first is "id:rating:position" and the second is
             // the text.
-            string[] sections = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
+            string[] records = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
             m_HeadNotes.Clear();
 
-            for (int ic = 0; ic < sections.Length; ic++)
+            for (int ic = 0; ic < records.Length; ic++)
             {
-                rtgPos = 0;
-                ypos = 0;
-                string[] messages = sections[ic].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
-                if (messages.Length == 2)
+                starRating = 0;
+                lfDocId = 0;
+                string[] fields = records[ic].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 2)
                 {
-                    string[] headLines = messages[0].Split(sep3, StringSplitOptions.RemoveEmptyEntries);
+                    string[] parts = fields[0].Split(sep3, StringSplitOptions.RemoveEmptyEntries);
                     // If either number fails to parse it stays 0.
-                    Int32.TryParse(headLines[1].Trim(), out rtgPos);    
-                    Int32.TryParse(headLines[2].Trim(), out ypos);
-                    m_HeadNotes.Add(new Headnote(headLines[0], messages[1], ypos, rtgPos));
+                    Int32.TryParse(parts[1].Trim(), out starRating);    
+                    Int32.TryParse(parts[2].Trim(), out lfDocId);
+                    m_HeadNotes.Add(new Headnote(parts[0], fields[1], lfDocId, starRating));
                 }
                 else
                 {
                     // A record without two fields is shown whole as one item, and the match count
                     // is forced to 1.
-                    m_HeadNotes.Add(new Headnote("0", messages[0], 0, 0));
+                    m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
                     m_Matches = 1;
                 }
 
@@ -231,38 +231,38 @@ namespace ValmeRia
             string[] sep = { "-END_OF_RECORD-\r\n" };
             string[] sep2 = { "-END_FIELD-" };
             string[] sep3 = { ":" };
-            int rtgPos;
+            int starRating;
 
-            string[] sections = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
+            string[] records = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
             // The same collection is cleared and refilled on every call and then returned. Callers
             // must copy its items, as AddRange does, before the next fetch refills it.
             m_HeadNotes.Clear();
 
-            for (int ic = 0; ic < sections.Length; ic++)
+            for (int ic = 0; ic < records.Length; ic++)
             {
-                rtgPos = 0;
-                string[] sections1 = sections[ic].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
+                starRating = 0;
+                string[] fields = records[ic].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
                 // Only records with at least seven fields become items. A shorter record adds
                 // nothing and shows a toast instead.
-                if (sections1.Length >= 7)
+                if (fields.Length >= 7)
                 {
-                    string[] sections2 = sections1[0].Split(sep3, StringSplitOptions.RemoveEmptyEntries);
-                    string headlineId = sections2[0];
+                    string[] parts = fields[0].Split(sep3, StringSplitOptions.RemoveEmptyEntries);
+                    string headlineId = parts[0];
                     // If the rating fails to parse it stays 0, which shows all gray stars.
-                    Int32.TryParse(sections2[1].Trim(), out rtgPos);
+                    Int32.TryParse(parts[1].Trim(), out starRating);
                     // This throws if the third colon-separated part is not a number.
-                    long lfDocId = System.Convert.ToInt64(sections2[2]);
+                    long lfDocId = System.Convert.ToInt64(parts[2]);
 
                     Color bgcolor = ColorConverters.FromHex("#FFFFFF");
                     bool shareButtonVisibility = true;
                     bool favoriteButtonVisibility = false;
                     bool fullTextButtonVisibility = true;
                     bool showInListVisible = true;
-                    string court = sections1[2].Trim();
-                    string dod = sections1[3].Trim();
-                    string rptInfo = sections1[4].Replace("\r\n", "<p>");
-                    string citation = sections1[5].Trim();
-                    string judge = sections1[6].Trim();
+                    string court = fields[2].Trim();
+                    string dod = fields[3].Trim();
+                    string rptInfo = fields[4].Replace("\r\n", "<p>");
+                    string citation = fields[5].Trim();
+                    string judge = fields[6].Trim();
                     string lfDocLine = "© JalvaNo Doc Id # " + lfDocId;
                     bool citationLineVisible = string.IsNullOrWhiteSpace(citation) ? false : true;
                     bool reportLineVisible = string.IsNullOrWhiteSpace(rptInfo)? false : true;
@@ -283,15 +283,15 @@ namespace ValmeRia
 
                     // This must run before the Star and StarGray getters below, because they read
                     // the shared state it sets for this record.
-                    UpdateStarsVisibilityStatus(rtgPos);
+                    UpdateStarsVisibilityStatus(starRating);
 
                     m_HeadNotes.Add(new Headnote()
                     {
-                        HeadnoteText = sections1[1],
+                        HeadnoteText = fields[1],
                         HeadnoteId = headlineId,
                         HeadlineId = System.Convert.ToInt64(headlineId),
                         LFDocId = lfDocId,
-                        StarRating = rtgPos,
+                        StarRating = starRating,
                         BackgroundColor = bgcolor,
                         ShareVisible = shareButtonVisibility,
                         FavoriteVisible = favoriteButtonVisibility,
@@ -443,14 +443,14 @@ namespace ValmeRia
             string id = lb.ClassId;
 
             string headNoteText = "";
-            string docuURL = "";
+            string docUrl = "";
 
             // Only the first headnote with a matching id is used. If none match, an empty text
             // with no URL is shared.
             foreach(Headnote h in HeadlinesItems.Where(h => h.HeadlineId.ToString() == id))
             {
                 headNoteText = h.HeadnoteText;
-                docuURL = h.DocURL;
+                docUrl = h.DocURL;
                 break;
             }
 
@@ -460,7 +460,7 @@ namespace ValmeRia
             // The headnote is HTML, so it is reduced to its inner text before sharing.
             htmlDoc.LoadHtml(headNoteText);
             string output = htmlDoc.DocumentNode.InnerText;
-            headNoteText = "JalvaNo Headlines \r\n" + output + "\r\n" + docuURL;
+            headNoteText = "JalvaNo Headlines \r\n" + output + "\r\n" + docUrl;
 
             await this.ShareText(headNoteText);
 
@@ -485,20 +485,20 @@ namespace ValmeRia
         private void TapGestureRecognizerFullText_Tapped(object sender, EventArgs e)
         {
             Label lb = (Label)sender;
-            long luLFDocId = long.Parse(lb.ClassId);
+            long lfDocId = long.Parse(lb.ClassId);
 
-            m_LFDocId = luLFDocId;
+            m_LFDocId = lfDocId;
 
-            DisplayFullText(luLFDocId);
+            DisplayFullText(lfDocId);
         }
 
         private async void DisplayFullText(long lfDocId)
         {
             string token = "";
             // The full-text request is built from the document id alone.
-            string abiMasterVerb = "(BS" + lfDocId.ToString() + "):Record";
-            string hmkMasterVerb = m_HMSysService.MakeEncryptedVerb(abiMasterVerb, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "HMKAPIHD");
-            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(hmkMasterVerb);
+            string fetchKey = "(BS" + lfDocId.ToString() + "):Record";
+            string judgmentVerb = m_HMSysService.MakeEncryptedVerb(fetchKey, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "HMKAPIHD");
+            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(judgmentVerb);
 
             SetUIBusy(true);
 
@@ -549,13 +549,13 @@ namespace ValmeRia
 
         public async Task<string> FetchHitlistPage(int pageNo)
         {
-            string hmkMasterVerb = "";
+            string hitlistVerb = "";
 
             IsFetching = true;
 
-            hmkMasterVerb = m_HMSysService.MakeEncryptedVerb(m_CplQuery, pageNo, LfQueryType.Main, 0, 0, this.SortType, "MEGADIG", 0, "F", "FAPI", "V");
+            hitlistVerb = m_HMSysService.MakeEncryptedVerb(m_CplQuery, pageNo, LfQueryType.Main, 0, 0, this.SortType, "MEGADIG", 0, "F", "FAPI", "V");
 
-            string hitlistResult = await m_HMSysService.ApiFetchHitlistPage(hmkMasterVerb);
+            string hitlistResult = await m_HMSysService.ApiFetchHitlistPage(hitlistVerb);
             // The service reports failure with the strings "ERRORNET" and "ERROR". Returning an
             // empty string means the parser adds no items.
             if (hitlistResult.ToString().Equals("ERRORNET"))
@@ -679,17 +679,17 @@ namespace ValmeRia
 
             // Each record holds a licence id and a package name. A malformed record still adds a
             // placeholder pack with id 0.
-            string[] sections = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
+            string[] records = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (string section in sections)
+            foreach (string record in records)
             {
-                string[] messages = section.Split(sep2, StringSplitOptions.RemoveEmptyEntries);
-                if (messages.Length == 2)
+                string[] fields = record.Split(sep2, StringSplitOptions.RemoveEmptyEntries);
+                if (fields.Length == 2)
                 {
                     // If the id fails to parse, licenseId keeps its value from the previous
                     // record.
-                    Int64.TryParse(messages[0], out licenseId);
-                    licensePackageName = messages[1];
+                    Int64.TryParse(fields[0], out licenseId);
+                    licensePackageName = fields[1];
                     m_PackDetails.Add(new Pack(licenseId, licensePackageName));
                 }
                 else

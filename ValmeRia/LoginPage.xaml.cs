@@ -94,13 +94,13 @@ namespace ValmeRia
             if (!string.IsNullOrWhiteSpace(this.txtEmail.Text))
             {
                 this.imgWait.IsVisible = true;
-                var task = await m_HMSysService.ApiValidUser(txtEmail.Text);
+                var validUser = await m_HMSysService.ApiValidUser(txtEmail.Text);
 
                 this.imgWait.IsVisible = false;
                 lblInfo.IsVisible = true;
                 // Anything other than "TRUE", including the error sentinels, shows the
                 // not-registered message.
-                if (task == "TRUE")
+                if (validUser == "TRUE")
                 {
                     lblInfo.TextColor = Color.DeepSkyBlue;
                     lblInfo.Text = "Welcome existing JalvaNo user. Please enter the password below or use Forgot Password option to re-generate password.";
@@ -116,7 +116,7 @@ namespace ValmeRia
         //Fetch package details
         private async System.Threading.Tasks.Task<bool> FetchPackageDetails()
         {
-            string task = "";
+            string hitResult = "";
             // The record separator includes CRLF, so records ending in a bare LF stay joined
             // together.
             string[] separator = new string[] { "-END_OF_RECORD-\r\n" };
@@ -127,10 +127,10 @@ namespace ValmeRia
             activityInd.IsVisible = true;
             activityInd.IsRunning = true;
 
-            task = await m_HMSysService.ApiFetchPackageDetails();
+            hitResult = await m_HMSysService.ApiFetchPackageDetails();
 
             //Error - No Internet connectivity 
-            if (task.ToString().Equals("ERRORNET") == true)
+            if (hitResult.ToString().Equals("ERRORNET") == true)
             {
                 activityInd.IsVisible = false;
                 activityInd.IsRunning = false;
@@ -139,7 +139,7 @@ namespace ValmeRia
             }
 
             //Otherwise server error, data error or Invalid data
-            if (task.ToString().Equals("ERROR") == true)
+            if (hitResult.ToString().Equals("ERROR") == true)
             {
                 activityInd.IsVisible = false;
                 activityInd.IsRunning = false;
@@ -149,7 +149,7 @@ namespace ValmeRia
             // Each record is split into two fields, e.g. "12-END_FIELD-Gold-END_OF_RECORD-\r\n"
             // becomes Pack(12, "Gold"). A record without exactly two fields is added as Pack(0,
             // "Unknown"), so the list keeps one entry per record.
-            var resultSet = task.Split(separator, StringSplitOptions.RemoveEmptyEntries);
+            var resultSet = hitResult.Split(separator, StringSplitOptions.RemoveEmptyEntries);
             foreach (string line in resultSet)
             {
                 var pack = line.Split(separator1, StringSplitOptions.RemoveEmptyEntries);
@@ -259,33 +259,33 @@ namespace ValmeRia
         private async System.Threading.Tasks.Task<bool> VerifyLoginCredential()
         {
             bool loginValid = false;
-            string task="";
+            string loginResult="";
             
             this.activityInd.IsVisible = true;
             this.activityInd.IsRunning = true;
 
             //API - verify login credential
-            task = await m_HMSysService.ApiVerifyLogin(this.txtEmail.Text, this.txtPassword.Text, DeviceInfo.Name);
+            loginResult = await m_HMSysService.ApiVerifyLogin(this.txtEmail.Text, this.txtPassword.Text, DeviceInfo.Name);
 
             this.activityInd.IsVisible = false;
             this.activityInd.IsRunning = false;
 
             //Error - No Internet connectivity 
-            if (task.ToString().Equals("ERRORNET") == true)
+            if (loginResult.ToString().Equals("ERRORNET") == true)
             {
                 await DisplayAlert("Headlines", "No Internet", "OK");
                 return false;
             }
 
             //Otherwise server error, data error or Invalid data
-            if (task.ToString().Equals("ERROR") == true)
+            if (loginResult.ToString().Equals("ERROR") == true)
             {
                 await DisplayAlert("Headlines", "Server is busy. Please try again.", "OK");
                 return false;
             }
 
             //Login valid
-            if (task == "TRUE")
+            if (loginResult == "TRUE")
             {
                 //API - Create Authentication Token
                 this.activityInd.IsVisible = true;
@@ -391,14 +391,14 @@ namespace ValmeRia
 
             //API - validate username
             this.SetUIBusy(true);
-            var task = await m_HMSysService.ApiValidUser(txtEmail.Text);
+            var validUser = await m_HMSysService.ApiValidUser(txtEmail.Text);
             
             // The password is reset only after the email is confirmed as registered.
-            if (task == "TRUE")
+            if (validUser == "TRUE")
             {                
-                string task1 = await m_HMSysService.ApiResetPassword(txtEmail.Text);
+                string resetResult = await m_HMSysService.ApiResetPassword(txtEmail.Text);
                 this.SetUIBusy(false);
-                if (task1 == "TRUE")
+                if (resetResult == "TRUE")
                 {
                     DependencyService.Get<IMessage>().ShortAlert("New password sent on SMS/Email");
                 }

@@ -194,19 +194,19 @@ namespace ValmeRia
 
             for (i = 0; i < lines.Length; i++)
             {
-                int matches = 0;
-                int ratings = 0;
+                int starRating = 0;
+                int lfDocId = 0;
 
                 string[] fields = lines[i].Split(fieldSeperator, StringSplitOptions.RemoveEmptyEntries);
                 if (fields.Length == 2)
                 {
-                    string[] LxxxTag = fields[0].Split(tagSeperator, StringSplitOptions.RemoveEmptyEntries);
+                    string[] parts = fields[0].Split(tagSeperator, StringSplitOptions.RemoveEmptyEntries);
                     // TryParse leaves the value at 0 when the text is not numeric. A first field
                     // with fewer than three ":" parts throws.
-                    int.TryParse(LxxxTag[1].Trim(), out matches);
-                    int.TryParse(LxxxTag[2].Trim(), out ratings);
+                    int.TryParse(parts[1].Trim(), out starRating);
+                    int.TryParse(parts[2].Trim(), out lfDocId);
 
-                    m_HeadNotes.Add(new Headnote(LxxxTag[0], fields[1], ratings, matches));
+                    m_HeadNotes.Add(new Headnote(parts[0], fields[1], lfDocId, starRating));
                 }
                 else
                 {
@@ -242,7 +242,7 @@ namespace ValmeRia
                 // Convert.ToInt64.
                 if (fields.Length >= 5)
                 {
-                    long headnoteId = Convert.ToInt64(fields[0]);
+                    long headlineId = Convert.ToInt64(fields[0]);
                     long lfDocId = Convert.ToInt64(fields[1]);
                     Color bgColor = ColorConverters.FromHex("#FFFFFF");
                     string pubDate = fields[4].Trim();
@@ -262,7 +262,7 @@ namespace ValmeRia
                     bool visible = true;
                     m_HeadNotes.Add(new Headnote {
                         HeadnoteText = "JalvaNo Doc Id " + fields[2],
-                        HeadlineId = headnoteId,
+                        HeadlineId = headlineId,
                         LFDocId = lfDocId,
                         BackgroundColor = bgColor,
                         ShareVisible = shareVis,
@@ -293,14 +293,14 @@ namespace ValmeRia
             string id = lblTapped.ClassId;
 
             string shareHeadnote = "";
-            string DocURL = "";
+            string docUrl = "";
 
             // Only the first row with a matching HeadlineId is used. With no match, empty text and
             // an empty URL are shared.
             foreach (Headnote h in HeadlinesItems.Where(h => h.HeadlineId.ToString() == id))
             {
                 shareHeadnote = h.HeadnoteText;
-                DocURL = h.DocURL;
+                docUrl = h.DocURL;
                 break;
             }
             HtmlDocument htmlDoc = new HtmlDocument();
@@ -309,7 +309,7 @@ namespace ValmeRia
             string plainText = htmlDoc.DocumentNode.InnerText;
 
             shareHeadnote = "JalvaNo Headlines \r\n" + plainText;
-            shareHeadnote = shareHeadnote + "\r\n" + DocURL;
+            shareHeadnote = shareHeadnote + "\r\n" + docUrl;
             await ShareText(shareHeadnote);
         }
 
@@ -339,11 +339,11 @@ namespace ValmeRia
         private async void DisplayFullText(long lfDocId)
         {
             string token = "";
-            string queryVerb = "(BS" + lfDocId.ToString() + "):Record";
+            string fetchKey = "(BS" + lfDocId.ToString() + "):Record";
             // The document URL is built before the mode check so every branch below can pass the
             // same URL on.
-            string actionVerb = m_HMSysService.MakeEncryptedVerb(queryVerb, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG",0, "F", "FAPI");
-            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(actionVerb);
+            string judgmentVerb = m_HMSysService.MakeEncryptedVerb(fetchKey, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG",0, "F", "FAPI");
+            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(judgmentVerb);
 
             SetUIBusy(true);
             string appMode = await m_HMSysService.ApiGetAppMode();
@@ -404,27 +404,25 @@ namespace ValmeRia
 
         private async Task<bool> FetchPackageDetails()
         {
-            // This local shadows the field of the same name, so the page's m_HitContent is not
-            // touched here.
-            string m_HitContent = "";
+            string hitResult = "";
             string[] hitLines;
             string[] fieldSeperator = { "-END_FIELD-" };
             string[] lineSeperator = { "-END_OF_RECORD-\r\n" };
 
-            long d_BucketId = 0;
-            string valueData = "";
+            long packId = 0;
+            string packName = "";
 
             activityInd.IsVisible = true;
             activityInd.IsRunning = true;
-            m_HitContent = await m_HMSysService.ApiFetchPackageDetails();
-            if (m_HitContent.ToString().Equals("ERRORNET"))
+            hitResult = await m_HMSysService.ApiFetchPackageDetails();
+            if (hitResult.ToString().Equals("ERRORNET"))
             {
                 activityInd.IsVisible = false;
                 activityInd.IsRunning = false;
                 await DisplayAlert("Headlines", "No Internet", "OK");
                 return false;
             }
-            else if (m_HitContent.ToString().Equals("ERROR"))
+            else if (hitResult.ToString().Equals("ERROR"))
             {
                 activityInd.IsVisible = false;
                 activityInd.IsRunning = false;
@@ -432,7 +430,7 @@ namespace ValmeRia
                 return false;
             }
 
-            hitLines = m_HitContent.Split(lineSeperator, StringSplitOptions.RemoveEmptyEntries);
+            hitLines = hitResult.Split(lineSeperator, StringSplitOptions.RemoveEmptyEntries);
             foreach (string hitLine in hitLines)
             {
                 string[] fields = hitLine.Split(fieldSeperator, StringSplitOptions.RemoveEmptyEntries);
@@ -440,10 +438,10 @@ namespace ValmeRia
                 // "Unknown" package with id 0.
                 if (fields.Length == 2)
                 {
-                    long.TryParse(fields[0], out d_BucketId);
-                    valueData = fields[1];
+                    long.TryParse(fields[0], out packId);
+                    packName = fields[1];
 
-                    m_PackDetails.Add(new Pack(d_BucketId, valueData));
+                    m_PackDetails.Add(new Pack(packId, packName));
                 }
                 else
                 {

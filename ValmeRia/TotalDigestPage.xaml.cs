@@ -209,27 +209,27 @@ namespace ValmeRia
             string[] sep2 = { "-END_FIELD-" };
             string[] sep3 = new string[] { ":" };
 
-            string[] splitHits = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
+            string[] records = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
             m_HeadNotes.Clear();
 
 
-            for (int m = 0; m < splitHits.Length; m++)
+            for (int m = 0; m < records.Length; m++)
             {
-                int headId = 0;
-                int docId = 0;
+                int starRating = 0;
+                int lfDocId = 0;
 
-                string[] splitRows = splitHits[m].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
+                string[] fields = records[m].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
 
-                if (splitRows.Length == 2) //skipping pagenumber
+                if (fields.Length == 2) //skipping pagenumber
                 {
-                    string[] ids = splitRows[0].Split(sep3, StringSplitOptions.RemoveEmptyEntries);
-                    int.TryParse(ids[1].Trim(), out headId);
-                    int.TryParse(ids[2].Trim(), out docId);
-                    m_HeadNotes.Add(new Headnote(ids[0], splitRows[1], docId, headId));
+                    string[] parts = fields[0].Split(sep3, StringSplitOptions.RemoveEmptyEntries);
+                    int.TryParse(parts[1].Trim(), out starRating);
+                    int.TryParse(parts[2].Trim(), out lfDocId);
+                    m_HeadNotes.Add(new Headnote(parts[0], fields[1], lfDocId, starRating));
                 }
                 else
                 {
-                    m_HeadNotes.Add(new Headnote("0", splitRows[0], 0, 0));
+                    m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
                     m_Matches = 1;
                 }
 
@@ -245,29 +245,29 @@ namespace ValmeRia
             string[] sep2 = { "-END_FIELD-" };
             string[] sep3 = new string[] { ":" };
 
-            string[] splitHits = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
+            string[] records = hitResult.Split(sep, StringSplitOptions.RemoveEmptyEntries);
             // m_HeadNotes is cleared on every call, so after parsing it holds only the latest
             // chunk; OnCanLoadMore relies on that count.
             m_HeadNotes.Clear();
 
-            for (int m = 0; m < splitHits.Length; m++)
+            for (int m = 0; m < records.Length; m++)
             {
-                string[] splitRows = splitHits[m].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
+                string[] fields = records[m].Split(sep2, StringSplitOptions.RemoveEmptyEntries);
 
                 // A record with five or more fields is a headline: field 0 is the headline id,
                 // field 1 the document id, field 2 the text and field 4 the publish date.
                 // Non-numeric ids make Convert.ToInt64 throw.
-                if (splitRows.Length >= 5) //skipping pagenumber
+                if (fields.Length >= 5) //skipping pagenumber
                 {
-                    long headlineId = Convert.ToInt64(splitRows[0]);
-                    long lfDocId = Convert.ToInt64(splitRows[1]);
+                    long headlineId = Convert.ToInt64(fields[0]);
+                    long lfDocId = Convert.ToInt64(fields[1]);
                     Color bkgrdColor = ColorConverters.FromHex("#FFFFFF");
 
-                    string wPublishDate = splitRows[4].Trim();
-                    bool wShareVisible = true;
-                    bool wFavoriteVisible = false;
-                    bool wFullTextVisible = true;
-                    bool wShowInList = true;
+                    string publishDate = fields[4].Trim();
+                    bool shareVisible = true;
+                    bool favoriteVisible = false;
+                    bool fullTextVisible = true;
+                    bool showInList = true;
 
 
                     // Rows alternate between two tints by their position inside this chunk, so the
@@ -279,21 +279,21 @@ namespace ValmeRia
 
                     m_HeadNotes.Add(new Headnote
                     {
-                        HeadnoteText = splitRows[2],
+                        HeadnoteText = fields[2],
                         HeadlineId = headlineId,
                         LFDocId = lfDocId,
                         BackgroundColor = bkgrdColor,
-                        ShareVisible = wShareVisible,
-                        FavoriteVisible = wFavoriteVisible,
-                        FullTextVisible = wFullTextVisible,
-                        ShowInList = wShowInList,
-                        PublishDate = wPublishDate
+                        ShareVisible = shareVisible,
+                        FavoriteVisible = favoriteVisible,
+                        FullTextVisible = fullTextVisible,
+                        ShowInList = showInList,
+                        PublishDate = publishDate
 
                     });
                 }
                 else
                 {
-                    m_HeadNotes.Add(new Headnote("0", splitRows[0], 0, 0));
+                    m_HeadNotes.Add(new Headnote("0", fields[0], 0, 0));
 
                     m_Matches = 1;
                 }
@@ -307,17 +307,17 @@ namespace ValmeRia
         //--------------------------------------------
         private void ImageButton_Clicked(object sender, EventArgs e)
         {
-            ImageButton pos = (ImageButton)sender;
-            string id = pos.ClassId;
+            ImageButton btn = (ImageButton)sender;
+            string id = btn.ClassId;
         }
         //--------------------------------------------
 
         private async void TapGestureRecognizerShare_Tapped(object sender, EventArgs e) //async Task
         {
-            Label pos = (Label)sender;
-            string id = pos.ClassId;
+            Label lbl = (Label)sender;
+            string id = lbl.ClassId;
             string msg = "";
-            string out1 = "";
+            string plainText = "";
             string url = "";
             string footer = "";
 
@@ -333,11 +333,11 @@ namespace ValmeRia
             }
 
             // Headline text is HTML, so it is reduced to plain inner text before sharing.
-            HtmlAgilityPack.HtmlDocument hnode = new HtmlAgilityPack.HtmlDocument();
-            hnode.LoadHtml(msg);
-            out1 = hnode.DocumentNode.InnerText;
+            HtmlAgilityPack.HtmlDocument htmlDoc = new HtmlAgilityPack.HtmlDocument();
+            htmlDoc.LoadHtml(msg);
+            plainText = htmlDoc.DocumentNode.InnerText;
 
-            msg = "JalvaNo Headlines \r\n" + out1 + "\r\n" + url + "\r\n"  + footer;
+            msg = "JalvaNo Headlines \r\n" + plainText + "\r\n" + url + "\r\n"  + footer;
             await ShareText(msg);
         }
 
@@ -364,40 +364,40 @@ namespace ValmeRia
 
         private void TapGestureRecognizerFullText_Tapped(object sender, EventArgs e) //async Task
         {
-            Label pos = (Label)sender;
-            string id = pos.ClassId;
+            Label lbl = (Label)sender;
+            string id = lbl.ClassId;
             // The label's ClassId is bound to LFDocId, so it parses as a long; an empty or
             // non-numeric ClassId makes long.Parse throw.
-            long localDocId = long.Parse(id);
-            m_LFDocId = localDocId;
-            DisplayFullText(localDocId);
+            long lfDocId = long.Parse(id);
+            m_LFDocId = lfDocId;
+            DisplayFullText(lfDocId);
 
         }
         //--------------------------------------------
 
         private async void DisplayFullText(long lfDocId)
         {
-            string strQuery = "";
-            string verb = "";
+            string fetchKey = "";
+            string judgmentVerb = "";
             string token = "";
 
 
-            strQuery = "(BS" + lfDocId.ToString() + "):Record";
-            verb = m_HMSysService.MakeEncryptedVerb(strQuery, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
+            fetchKey = "(BS" + lfDocId.ToString() + "):Record";
+            judgmentVerb = m_HMSysService.MakeEncryptedVerb(fetchKey, m_PageNext, LfQueryType.Docid, 0, 0, "R", "MEGADIG", 0, "F", "FAPI");
 
             
-            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(verb);
+            m_DocumentUrl = m_HMLawService.GetJudgmentUrl(judgmentVerb);
             SetUIBusy(true);
-            string wUserVisitorStatus = await m_HMSysService.ApiGetAppMode();
+            string appMode = await m_HMSysService.ApiGetAppMode();
             // The mode fetched from the server is stored before branching so later checks
             // elsewhere see the same value.
-            m_HMSysService.PersistAppMode(wUserVisitorStatus);
+            m_HMSysService.PersistAppMode(appMode);
 
-            if (wUserVisitorStatus == AppConstants.APPMODE_FREE)
+            if (appMode == AppConstants.APPMODE_FREE)
             {
                 ApiShowDocument(m_DocumentUrl);
             }
-            else if (wUserVisitorStatus == AppConstants.APPMODE_PAID)
+            else if (appMode == AppConstants.APPMODE_PAID)
             {
                 token = m_HMSysService.GetAuthenticationToken();
 
@@ -461,8 +461,8 @@ namespace ValmeRia
             long packId = 0;
             string[] sep = { "-END_OF_RECORD-\r\n" };
             string[] sep2 = { "-END_FIELD-" };
-            string[] splitHits;
-            string[] splitPacks;
+            string[] records;
+            string[] fields;
 
             this.activityInd.IsVisible = true;
             this.activityInd.IsRunning = true;
@@ -486,16 +486,16 @@ namespace ValmeRia
                 return false;
             }
 
-            splitHits = packDetails.Split(sep, StringSplitOptions.RemoveEmptyEntries);
+            records = packDetails.Split(sep, StringSplitOptions.RemoveEmptyEntries);
 
-            foreach (string hit2 in splitHits.ToList())
+            foreach (string record in records.ToList())
             {
-                splitPacks = hit2.Split(sep2, StringSplitOptions.RemoveEmptyEntries);
+                fields = record.Split(sep2, StringSplitOptions.RemoveEmptyEntries);
 
-                if (splitPacks.Length == 2) //skipping pagenumber
+                if (fields.Length == 2) //skipping pagenumber
                 {
-                    long.TryParse(splitPacks[0], out packId);
-                    packName = splitPacks[1];
+                    long.TryParse(fields[0], out packId);
+                    packName = fields[1];
                     m_PackDetails.Add(new Pack(packId, packName));
 
                 }
