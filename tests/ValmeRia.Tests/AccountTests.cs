@@ -1,5 +1,4 @@
-// Jobs 12 (home), 13 (login), 14 (register), 15 (packages) and 16 (payment) of JOBS.md, driven as
-// on the device program.
+// Home, login, registration, packages and payment, driven as on the device program.
 using System;
 using System.Linq;
 using Android.App;

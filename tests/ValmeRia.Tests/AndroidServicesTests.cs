@@ -1,4 +1,4 @@
-// Jobs 24-26 of JOBS.md: the Android head's services, on the app as launched, called as the phone
+// The Android head's services, on the app as launched, called as the phone
 // and the shared app call them.
 using System.IO;
 using System.Linq;

@@ -1,5 +1,5 @@
-// Jobs 3-9 of JOBS.md (the Headlines screen), driven as on the device program, and the rules and
-// error paths they rest on.
+// The Headlines screen, driven as on the device program, and the rules and error paths it
+// rests on.
 using System;
 using System.Linq;
 using Android.App;

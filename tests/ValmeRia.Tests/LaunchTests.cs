@@ -1,4 +1,4 @@
-// Jobs 1 (launch) and 2 (feed) of JOBS.md, driven as on the device program.
+// Launch and the headlines feed, driven as on the device program.
 using System.Linq;
 using Android.App;
 using DeviceProgram;

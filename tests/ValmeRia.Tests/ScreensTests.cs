@@ -1,5 +1,5 @@
-// Jobs 17-23 of JOBS.md (Judgment, Favorites, Bare acts / Back to school, Total digest, Reprints,
-// Contact Us, Help), driven from Home as on the device program.
+// The screens reached from Home (Judgment, Favorites, Bare acts / Back to school, Total digest,
+// Reprints, Contact Us, Help), driven from Home as on the device program.
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-// Jobs 10 (search) and 11 (hitlist) of JOBS.md, driven as on the device program.
+// Search and the hit list, driven as on the device program.
 using System.Collections.Generic;
 using System.Linq;
 using Android.App;

@@ -1,4 +1,4 @@
-// Tests of the legalreports server stand-in (stubs/LegalReportsServer): the rules the jobs rest on.
+// Tests of the legalreports server stand-in (stubs/LegalReportsServer): the rules the app rests on.
 using System;
 using System.Linq;
 using System.Net.Http;
