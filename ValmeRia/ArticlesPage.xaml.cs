@@ -179,28 +179,28 @@ namespace ValmeRia
 
         private async void FillPageBuckets(string hitResult)
         {
-            string[] hitStart; string[] hitSegments;
-            string hitStartTag = "-END_OF_RECORD-\r\n";
+            string[] hitRecords; string[] hitSegments;
+            string hitRecordTag = "-END_OF_RECORD-\r\n";
             string hitSegmentTag = "-END_FIELD-";
-            string hitGetTag = ":";
+            string hitPartTag = ":";
             int starRating = 0;
             int lfDocId = 0;
             // Records end with "-END_OF_RECORD-" plus CRLF and fields are split on "-END_FIELD-".
             // Empty pieces are dropped, so an empty reply gives no headnotes.
-            hitStart = hitResult.Split(new[] { hitStartTag }, StringSplitOptions.RemoveEmptyEntries);
+            hitRecords = hitResult.Split(new[] { hitRecordTag }, StringSplitOptions.RemoveEmptyEntries);
             m_HeadNotes.Clear();
-            for (int i = 0; i < hitStart.Length; i++)
+            for (int i = 0; i < hitRecords.Length; i++)
             {
                 starRating = 0; lfDocId = 0;
-                hitSegments = hitStart[i].Split(new[] { hitSegmentTag }, StringSplitOptions.RemoveEmptyEntries);
+                hitSegments = hitRecords[i].Split(new[] { hitSegmentTag }, StringSplitOptions.RemoveEmptyEntries);
                 if (hitSegments.Length == 2)
                 {
                     // In this older format field 0 is colon-separated; parts 1 and 2 are parsed as
                     // numbers, and a failed parse leaves 0.
-                    string[] arrSeg = hitSegments[0].Split(new[] { hitGetTag }, StringSplitOptions.RemoveEmptyEntries);
-                    int.TryParse(arrSeg[1].Trim(), out starRating);
-                    int.TryParse(arrSeg[2].Trim(), out lfDocId);
-                    m_HeadNotes.Add(new Headnote(arrSeg[0], hitSegments[1], lfDocId, starRating));
+                    string[] parts = hitSegments[0].Split(new[] { hitPartTag }, StringSplitOptions.RemoveEmptyEntries);
+                    int.TryParse(parts[1].Trim(), out starRating);
+                    int.TryParse(parts[2].Trim(), out lfDocId);
+                    m_HeadNotes.Add(new Headnote(parts[0], hitSegments[1], lfDocId, starRating));
                 }
                 else
                 {
@@ -214,18 +214,18 @@ namespace ValmeRia
 
         private async Task<ObservableCollection<Headnote>> FillPageBucketsInfinite(string hitResult)
         {
-            string[] hitStart; string[] hitSegments;
-            string hitStartTag = "-END_OF_RECORD-\r\n";
+            string[] hitRecords; string[] hitSegments;
+            string hitRecordTag = "-END_OF_RECORD-\r\n";
             string hitSegmentTag = "-END_FIELD-";
-            string hitGetTag = ":";
+            string hitPartTag = ":";
             long headlineId;
-            hitStart = hitResult.Split(new[] { hitStartTag }, StringSplitOptions.RemoveEmptyEntries);
+            hitRecords = hitResult.Split(new[] { hitRecordTag }, StringSplitOptions.RemoveEmptyEntries);
             // m_HeadNotes is cleared and refilled on each call, so the collection returned here is
             // the same instance every time; callers copy its items before the next fetch.
             m_HeadNotes.Clear();
-            for (int i = 0; i < hitStart.Length; i++)
+            for (int i = 0; i < hitRecords.Length; i++)
             {
-                hitSegments = hitStart[i].Split(new[] { hitSegmentTag }, StringSplitOptions.RemoveEmptyEntries);
+                hitSegments = hitRecords[i].Split(new[] { hitSegmentTag }, StringSplitOptions.RemoveEmptyEntries);
                 // Records with all five fields are read as headlines. Anything shorter, such as
                 // a message-only reply, becomes a single plain headnote and sets m_Matches to 1.
                 if (hitSegments.Length >= 5)
@@ -271,8 +271,8 @@ namespace ValmeRia
         }
         void ImageButton_Clicked(object sender, EventArgs e)
         {
-            var favBtn = sender as ImageButton;
-            var favId = favBtn.ClassId;
+            var btn = sender as ImageButton;
+            var id = btn.ClassId;
 
         }
 
